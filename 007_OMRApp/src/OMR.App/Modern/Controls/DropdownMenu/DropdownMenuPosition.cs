@@ -1,0 +1,9 @@
+namespace OMR.App.Modern;
+
+public enum DropdownMenuPosition
+{
+    TopRight,
+    BottomRight,
+    LeftTop,
+    LeftBottom
+}

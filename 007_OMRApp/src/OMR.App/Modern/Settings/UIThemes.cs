@@ -1,0 +1,7 @@
+namespace OMR.App.Modern.Settings;
+
+public enum UITheme
+{
+    Light,
+    Dark
+}
