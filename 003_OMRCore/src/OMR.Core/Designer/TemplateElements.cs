@@ -8,7 +8,7 @@ namespace OMR.Core.Designer
     // وإحداثياتها بالمليمتر.
 
     /// <summary>العنصر الأساسي في القالب.</summary>
-    public abstract class TemplateElement
+    public abstract partial class TemplateElement
     {
         [Browsable(false)]
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
@@ -52,7 +52,7 @@ namespace OMR.Core.Designer
     }
 
     /// <summary>بلوك فقاعات: يمثّل N سؤال × عدد خيارات.</summary>
-    public class BubbleBlockElement : TemplateElement
+    public partial class BubbleBlockElement : TemplateElement
     {
         public override string TypeName => "مجموعة أسئلة";
 
@@ -125,7 +125,7 @@ namespace OMR.Core.Designer
     }
 
     /// <summary>رمز: QR أو باركود.</summary>
-    public class BarcodeElement : TemplateElement
+    public partial class BarcodeElement : TemplateElement
     {
         public override string TypeName => "باركود / QR";
 
@@ -140,7 +140,7 @@ namespace OMR.Core.Designer
     }
 
     /// <summary>حقل معلومات: عنوان عربي + نوع الحقل.</summary>
-    public class TextFieldElement : TemplateElement
+    public partial class TextFieldElement : TemplateElement
     {
         public override string TypeName => "حقل معلومات";
 
@@ -192,7 +192,7 @@ namespace OMR.Core.Designer
     }
 
     /// <summary>خط زخرفي/تقسيم.</summary>
-    public class LineElement : TemplateElement
+    public partial class LineElement : TemplateElement
     {
         public override string TypeName => "خط";
 
@@ -218,7 +218,7 @@ namespace OMR.Core.Designer
     /// <summary>
     /// صف «درجات المعلم»: صف فقاعات يظلّله المصحّح لتمثيل الدرجة المقالية.
     /// </summary>
-    public class ScoreBubbleElement : TemplateElement
+    public partial class ScoreBubbleElement : TemplateElement
     {
         public override string TypeName => "درجات المعلم (مقالي)";
 

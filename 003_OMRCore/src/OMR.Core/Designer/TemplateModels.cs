@@ -11,36 +11,11 @@ namespace OMR.Core.Designer
     /// عناصر محرّر القوالب.
     /// كل عنصر يعرف كيف يظهر في خصائص المحرّر ويحدّد موقعه بالمليمتر.
     /// </summary>
-    public abstract class TemplateElement
+    public abstract partial class TemplateElement
     {
-        // يُعاد تعريفه في العناصر المشتقة.
-        public virtual string TypeName => "عنصر";
-
-        public Guid Id { get; set; } = Guid.NewGuid();
-
-        [Category("الموضع")]
-        [DisplayName("اسم/معرّف")]
-        public string Name { get; set; } = "";
-
-        [Category("الموضع")]
-        public double X { get; set; }
-
-        [Category("الموضع")]
-        public double Y { get; set; }
-
-        [Category("الموضع")]
-        public double Width { get; set; } = 30;
-
-        [Category("الموضع")]
-        public double Height { get; set; } = 10;
-
         [Category("الموضع")]
         [DisplayName("تنسيق البحث")]
         public bool LockToFormat { get; set; }
-
-        [Category("التصميم")]
-        [DisplayName("ظاهر في الورقة")]
-        public bool Visible { get; set; } = true;
     }
 
     public class TextElement : TemplateElement
@@ -60,17 +35,11 @@ namespace OMR.Core.Designer
         public bool Bold { get; set; }
     }
 
-    public class LineElement : TemplateElement
+    public partial class LineElement : TemplateElement
     {
-        public override string TypeName => "خط";
-
         [Category("الخط")]
         [DisplayName("سمك الخط")]
         public double StrokeWidth { get; set; } = 0.3;
-
-        [Category("الخط")]
-        [DisplayName("أفقي")]
-        public bool Horizontal { get; set; } = true;
     }
 
     public class RectangleElement : TemplateElement
@@ -97,17 +66,11 @@ namespace OMR.Core.Designer
     }
 
     /// <summary>حقل بيانات من الهيدر (اسم الطالب/ID/الصف/المادة/التاريخ).</summary>
-    public class TextFieldElement : TemplateElement
+    public partial class TextFieldElement : TemplateElement
     {
-        public override string TypeName => "حقل بيانات";
-
         [Category("الحقل")]
         [DisplayName("نوع الحقل")]
         public HeaderFieldKind Field { get; set; } = HeaderFieldKind.StudentName;
-
-        [Category("الحقل")]
-        [DisplayName("العنوان")]
-        public string Label { get; set; } = "الاسم";
 
         [Category("الحقل")]
         [DisplayName("عينة القيمة")]
@@ -116,14 +79,8 @@ namespace OMR.Core.Designer
     }
 
     /// <summary>باركود في الرأس/التذييل — عند الطباعة يُولّد محتواه من بيانات الطالب.</summary>
-    public class BarcodeElement : TemplateElement
+    public partial class BarcodeElement : TemplateElement
     {
-        public override string TypeName => "باركود";
-
-        [Category("الباركود")]
-        [DisplayName("نوع الباركود")]
-        public BarcodeKind Kind { get; set; } = BarcodeKind.QrCode;
-
         [Category("الحقل")]
         [DisplayName("العنوان")]
         public string Label { get; set; } = "باركود";
@@ -137,23 +94,8 @@ namespace OMR.Core.Designer
     /// <summary>
     /// مجموعة أسئلة بفقاعات — مطلوبة في القالب ما لم يحوِ حقل درجة مقالية.
     /// </summary>
-    public class BubbleBlockElement : TemplateElement
+    public partial class BubbleBlockElement : TemplateElement
     {
-        public override string TypeName => "إجابة اختيارية";
-
-        [Category("الأسئلة")]
-        [DisplayName("أول رقم")]
-        public int StartNumber { get; set; } = 1;
-
-        [Category("الأسئلة")]
-        [DisplayName("عدد الأسئلة")]
-        public int QuestionCount { get; set; } = 20;
-
-        [Category("الأسئلة")]
-        [DisplayName("عدد الخيارات")]
-        [Description("2-8 داخلياً — القوالب الخارجية تسمح بما يصل إلى 12")]
-        public int OptionsCount { get; set; } = 4;
-
         [Category("الفقاعات")]
         [DisplayName("قطر الفقاعة (مم)")]
         public double BubbleSize { get; set; } = 4;
@@ -169,15 +111,6 @@ namespace OMR.Core.Designer
         [Category("الفقاعات")]
         [DisplayName("فراغ بين أسطر السؤال (مم)")]
         public double RowGap { get; set; } = 1.2;
-
-        [Category("الفقاعات")]
-        [DisplayName("عدد الأعمدة")]
-        [Description("0 = تلقائي")]
-        public int Columns { get; set; }
-
-        [Category("الفقاعات")]
-        [DisplayName("الاتجاه")]
-        public BubbleDirection Direction { get; set; } = BubbleDirection.Horizontal;
 
         [Category("الفقاعات")]
         [DisplayName("حجم خط الخيارات (pt)")]
@@ -209,16 +142,6 @@ namespace OMR.Core.Designer
         [DisplayName("الغرض")]
         [Description("Absence = دائرة غياب تُصفّر الورقة، RecordOnly = تسجيل فقط")]
         public BooleanPurpose Purpose { get; set; } = BooleanPurpose.Absence;
-    }
-
-    /// <summary>درجة مسجّلة بخط اليد لسؤال مقالي.</summary>
-    public class ScoreBubbleElement : TemplateElement
-    {
-        public override string TypeName => "حقل لدرجة مقالية";
-
-        [Category("الدرجة")]
-        [DisplayName("الدرجة الكاملة")]
-        public double MaxValue { get; set; } = 10;
     }
 
     /// <summary>
