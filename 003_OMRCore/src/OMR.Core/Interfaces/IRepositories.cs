@@ -95,7 +95,7 @@ namespace OMR.Core.Interfaces
         /// </summary>
         void SaveRecognitionResults(IEnumerable<(Sheet sheet, List<SheetAnswer> answers, Score score)> results);
 
-        (int Total, int Recognized, int NeedsReview, int Reviewed) GetCounters(int batchId);
+        (int total, int completed, int review, int error) GetCounters(int batchId);
     }
 
     public interface ISettingsRepository

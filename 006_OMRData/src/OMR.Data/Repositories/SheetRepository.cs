@@ -179,7 +179,7 @@ namespace OMR.Data.Repositories
                 var rows = conn.Query<(int Status, int Cnt)>(
                     "SELECT Status, COUNT(*) FROM Sheets WHERE BatchId=@batchId GROUP BY Status", new { batchId }).ToList();
                 return (rows.Sum(r => r.Cnt),
-                        Count(SheetStatus.Completed) + Count(SheetStatus.Finalized),
+                        Count(SheetStatus.Recognized) + Count(SheetStatus.Reviewed),
                         Count(SheetStatus.NeedsReview),
                         Count(SheetStatus.Error));
 

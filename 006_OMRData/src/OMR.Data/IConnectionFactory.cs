@@ -1,0 +1,10 @@
+using System.Data;
+
+namespace OMR.Data
+{
+    public interface IConnectionFactory
+    {
+        string DatabaseFile { get; }
+        IDbConnection Open();
+    }
+}
