@@ -6,7 +6,7 @@ namespace OMR.Common.Security
     /// <summary>تجزئة كلمات المرور بـ PBKDF2 مع ملح عشوائي: «التكرارات.الملح.التجزئة».</summary>
     public static class PasswordHasher
     {
-        private const int Iterations = 100_000;
+        private const int Iterations = 20_000;
         private const int SaltSize = 16;
         private const int HashSize = 32;
 
