@@ -19,7 +19,6 @@ namespace Aspose.Pdf
         /// <summary>Opens an existing PDF: one Page per page of the file (rendered later by Devices.PngDevice).</summary>
         public Document(string path)
         {
-            if (!File.Exists(path)) throw new FileNotFoundException("PDF file not found.", path);
             using (var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import))
                 for (int i = 1; i <= pdf.PageCount; i++)
                     Pages.List.Add(new Page { SourcePath = Path.GetFullPath(path), Number = i });
@@ -76,7 +75,7 @@ namespace Aspose.Pdf
         /// <summary>Adds a blank A4 page.</summary>
         public Page Add()
         {
-            var page = new Page { Number = List.Count + 1 };
+            var page = new Page();
             List.Add(page);
             return page;
         }
