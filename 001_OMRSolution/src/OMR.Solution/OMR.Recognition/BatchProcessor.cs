@@ -108,7 +108,7 @@ public class BatchProcessor : IBatchProcessor
             if (code.Length > 0) studentsByCode.TryAdd(code, s);
         }
 
-        _batches.UpdateStatus(batchId, BatchStatus.InProgress);
+        _batches.UpdateStatus(batchId, BatchStatus.Processing);
         Log.Info("بدء معالجة الدفعة {Batch}: {Count} ورقة، توازي={Dop}",
             batchId, pending.Count, EffectiveParallelism);
 
@@ -158,8 +158,8 @@ public class BatchProcessor : IBatchProcessor
         // الحالة النهائية للدفعة
         var counters = _sheets.GetCounters(batchId);
         var finalStatus = token.IsCancellationRequested
-            ? BatchStatus.Paused
-            : counters.Item4 > 0 ? BatchStatus.NeedsReview : BatchStatus.Completed;
+            ? BatchStatus.Cancelled
+            : counters.Item4 > 0 ? BatchStatus.CompletedWithErrors : BatchStatus.Completed;
         _batches.UpdateStatus(batchId, finalStatus);
 
         var result = new BatchProgress
@@ -260,7 +260,7 @@ public class BatchProcessor : IBatchProcessor
         sheet.RawJson = result.RawJson;
         sheet.ErrorMessage = null;
         sheet.RecognizedAt = DateTime.Now;
-        sheet.Status = SheetStatus.Recognized;
+        sheet.Status = SheetStatus.NeedsReview;
 
         var clean = !scoringResult.NeedsReview && scoringResult.BlankCount == 0
                     && scoringResult.MultiCount == 0 && sheet.StudentId != null;
