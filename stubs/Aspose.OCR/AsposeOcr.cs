@@ -35,7 +35,9 @@ namespace Aspose.OCR
 
     public class AsposeOcr
     {
-        /// <summary>One result per input image: the text of its areas (the whole image when none), one area a line.</summary>
+        private const int Pad = 16;
+
+        /// <summary>One result per input image: the text of its areas (the whole image when none), each area read as one line.</summary>
         public List<RecognitionResult> Recognize(OcrInput input, RecognitionSettings settings)
         {
             var results = new List<RecognitionResult>();
@@ -60,20 +62,29 @@ namespace Aspose.OCR
             try
             {
                 using (var crop = new Bitmap(area.Width, area.Height, PixelFormat.Format24bppRgb))
+                using (var padded = new Bitmap(area.Width + 2 * Pad, area.Height + 2 * Pad, PixelFormat.Format24bppRgb))
                 {
                     using (var g = Graphics.FromImage(crop))
                         g.DrawImage(image, new Rectangle(0, 0, area.Width, area.Height),
                             new Rectangle(area.X, area.Y, area.Width, area.Height), GraphicsUnit.Pixel);
                     if (settings.LinesFiltration) FilterLines(crop);
-                    crop.Save(file, ImageFormat.Png);
+                    // tesseract reads text that touches the edge poorly: give it a white margin
+                    using (var g = Graphics.FromImage(padded))
+                    {
+                        g.Clear(Color.White);
+                        g.DrawImageUnscaled(crop, Pad, Pad);
+                    }
+                    padded.Save(file, ImageFormat.Png);
                 }
 
                 var language = settings.Language == Language.Arabic ? "ara" : "eng";
-                var start = new ProcessStartInfo("tesseract", $"\"{file}\" stdout -l {language} --psm 6")
+                var start = new ProcessStartInfo("tesseract", $"\"{file}\" stdout -l {language} --psm 7")
                 {
                     UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                     StandardOutputEncoding = Encoding.UTF8,
                 };
+                // one thread per tesseract: the batch already reads sheets in parallel, and OpenMP spinning stalls a busy machine
+                start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
                 using (var process = Process.Start(start))
                 {
                     var stdout = process.StandardOutput.ReadToEndAsync();
