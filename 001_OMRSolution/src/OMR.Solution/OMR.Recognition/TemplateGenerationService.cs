@@ -1,9 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using Aspose.OMR.Api;
 using Aspose.OMR.Model;
 using Newtonsoft.Json;
