@@ -128,6 +128,15 @@ namespace OMR.Recognition
                 data.Answers = data.Answers.OrderBy(a => a.QuestionNo).ToList();
                 data.AverageConfidence = confCount > 0 ? confSum / confCount : 0;
 
+                // صفوف «درجات المعلم» المظلّلة في الورقة المولّدة
+                foreach (var score in _project.Elements.OfType<ScoreBubbleElement>().Where(s => s.Visible))
+                {
+                    data.EssayMax += score.MaxValue;
+                    if (values.TryGetValue(score.Name ?? score.Id, out string marked) && double.TryParse(marked,
+                            System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double points))
+                        data.EssayScore += points;
+                }
+
                 // OCR لخانة الاسم إن وُجدت في التصميم
                 var nameField = _project.Elements.OfType<TextFieldElement>()
                     .FirstOrDefault(f => f.ReadWithOcr && f.Kind == HeaderFieldKind.StudentName);
