@@ -138,5 +138,5 @@ _headerTitle.Text=viewForm.Text;
      }
      base.OnFormClosing(e);
  }
- static string RoleName(UserRole role)=>role==UserRole.Admin?"مشرف":(role==UserRole.Grader?"مصحّح":"مراجع");
+ static string RoleName(UserRole role)=>role==UserRole.Admin?"مشرف":(role==UserRole.Operator?"مصحّح":"مراجع");
 }

@@ -7,7 +7,7 @@ namespace OMR.App.Views
     {
         public override string Title => "سجل التدقيق";
 
-        public AuditView() : base(canEdit: false) { }
+        public AuditView() : base(allowEdit: false) { }
 
         protected override void ConfigureColumns(System.Windows.Forms.DataGridView grid)
         {

@@ -126,7 +126,7 @@ namespace OMR.App.Views
                 .AddCombo("class", "الفصل", ClassItems(), existing?.ClassId)
                 .AddCombo("teacher", "المعلّم", TeacherItems(), existing?.TeacherId)
                 .AddText("date", "التاريخ (yyyy/mm/dd)", (existing?.ExamDate ?? System.DateTime.Today).ToString("yyyy/MM/dd"),
-                    required: true, validate: v =>
+                    required: true, validator: v =>
                         System.DateTime.TryParse(v.NormalizeDigits().Replace('/', '-'), out _)
                             ? null : "صيغة التاريخ غير صحيحة.");
         }

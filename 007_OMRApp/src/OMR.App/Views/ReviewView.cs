@@ -407,7 +407,7 @@ namespace OMR.App.Views
                         FinalizedBy = UserSession.Username + " (اعتماد جماعي)",
                         FinalizedAt = DateTime.Now
                     });
-                    sheet.Status = SheetStatus.Finalized;
+                    sheet.Status = SheetStatus.Reviewed;
                     AppServices.Sheets.Update(sheet);
                     ((IProgress<int>)p).Report(++done);
                 }
@@ -478,7 +478,7 @@ namespace OMR.App.Views
                 FinalizedAt = DateTime.Now
             };
             AppServices.Sheets.SaveScore(score);
-            _current.Status = SheetStatus.Finalized;
+            _current.Status = SheetStatus.Reviewed;
             AppServices.Sheets.Update(_current);
             AppServices.Audit.Log("اعتماد ورقة بعد المراجعة", "Sheet", _current.Id,
                 $"الدرجة {total:0.##}/{max:0.##} (مقالي {essay:0.##})");

@@ -20,7 +20,7 @@ namespace OMR.App.Views
 
         public override string Title => "إدارة الطلاب";
 
-        public StudentsView() : base(search: true)
+        public StudentsView() : base(allowEdit: true)
         {
             Toolbar.Height = 96;
 
@@ -117,7 +117,7 @@ namespace OMR.App.Views
 
         protected override void OnAdd()
         {
-            using (var dlg = new StudentDialog())
+            using (var dlg = new StudentDialog(null))
             {
                 if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
                 var entity = dlg.Value;

@@ -12,7 +12,7 @@ public class TemplatesView : CrudViewBase<Template>
 {
     public override string Title => "قوالب أوراق الإجابة";
 
-    public TemplatesView() : base(allowSearch: true)
+    public TemplatesView() : base(allowEdit: true)
     {
         Toolbar.Height = 96;
         Toolbar.Controls.Add(UiKit.Button("قالب من ورقة ممسوحة...", Theme.Accent, (s, e) => AddExternalTemplate()));

@@ -13,7 +13,7 @@ public class UsersView : CrudViewBase<User>
         ((int)UserRole.Admin, "مشرف"), ((int)UserRole.Operator, "مصحّح"), ((int)UserRole.Reviewer, "مراجع"),
     };
 
-    public UsersView() : base(allowSearch: true)
+    public UsersView() : base(allowEdit: true)
     {
         Toolbar.Controls.Add(UiKit.GhostButton("إعادة تعيين كلمة المرور", (s, e) =>
         {

@@ -86,12 +86,12 @@ namespace OMR.App
                 return OMR.Core.Entities.UserRole.Admin;
             if (role.Equals("Operator", StringComparison.OrdinalIgnoreCase) || role == "1")
                 return OMR.Core.Entities.UserRole.Operator;
-            return OMR.Core.Entities.UserRole.Viewer;
+            return OMR.Core.Entities.UserRole.Reviewer;
         }
 
         public static void EndApiSession()
         {
-            RemoteAuth?.SignOut(deleteDeviceSession:false);
+            RemoteAuth?.SignOut(forgetDevice:false);
             UserSession.End();
             WorkspaceReady = false;
         }

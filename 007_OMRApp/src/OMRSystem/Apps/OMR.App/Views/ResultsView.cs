@@ -237,7 +237,7 @@ namespace OMR.App.Views
             foreach (var batch in AppServices.Batches.GetAll(_exam.Id))
             foreach (var sheet in AppServices.Sheets.GetByBatch(batch.Id))
             {
-                if (sheet.Status != SheetStatus.Processed && sheet.Status != SheetStatus.Printed) continue;
+                if (sheet.Status != SheetStatus.Recognized && sheet.Status != SheetStatus.Reviewed) continue;
                 var score = AppServices.Sheets.GetScore(sheet.Id);
                 if (score != null) answers.Add((score.Percentage, AppServices.Sheets.GetAnswers(sheet.Id)));
             }
