@@ -94,8 +94,12 @@ namespace OMR.App.Views
 
         private void RegisterSheets(Batch batch, List<string> files)
         {
+            bool enhance = AppServices.Settings.Get("PreprocessImages", "0") == "1";
             foreach (var f in files)
-                AppServices.Sheets.Insert(new Sheet { BatchId = batch.Id, ExamId = batch.ExamId, ImageOriginal = f, Status = SheetStatus.Pending });
+            {
+                var processed = enhance ? AppServices.Preprocessor.Process(f, Path.ChangeExtension(f, ".processed.png"), new PreprocessOptions()) : null;
+                AppServices.Sheets.Insert(new Sheet { BatchId = batch.Id, ExamId = batch.ExamId, ImageOriginal = f, ImageProcessed = processed?.Success == true ? processed.Value : null, Status = SheetStatus.Pending });
+            }
             batch.SheetCount += files.Count;
             AppServices.Batches.Update(batch);
             AppServices.Audit.Log("إدخال أوراق", "Batch", batch.Id, $"{files.Count} ورقة");

@@ -223,6 +223,8 @@ namespace OMR.App
                 {
                     if (login.ShowDialog() != DialogResult.OK) break; // أغلق المستخدم
                 }
+                // مظهر المدرسة المحفوظ (الوضع الداكن والخط وحجمه) قبل بناء النافذة الرئيسية.
+                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", "Sakkal Majalla"), AppServices.Settings.Get("AppFontScale", "auto"));
                 using (var mainForm = new MainForm())
                 {
                     Application.Run(mainForm);
