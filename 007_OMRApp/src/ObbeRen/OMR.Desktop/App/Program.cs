@@ -86,12 +86,12 @@ namespace OMR.App
                 return OMR.Core.Entities.UserRole.Admin;
             if (role.Equals("Operator", StringComparison.OrdinalIgnoreCase) || role == "1")
                 return OMR.Core.Entities.UserRole.Operator;
-            return OMR.Core.Entities.UserRole.Viewer;
+            return OMR.Core.Entities.UserRole.Reviewer;
         }
 
         public static void EndApiSession()
         {
-            RemoteAuth?.SignOut(deleteDeviceSession:false);
+            RemoteAuth?.SignOut(forgetDevice:false);
             UserSession.End();
             WorkspaceReady = false;
         }
@@ -223,6 +223,8 @@ namespace OMR.App
                 {
                     if (login.ShowDialog() != DialogResult.OK) break; // أغلق المستخدم
                 }
+                // مظهر المدرسة المحفوظ (الوضع الداكن والخط وحجمه) قبل بناء النافذة الرئيسية.
+                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", "Sakkal Majalla"), AppServices.Settings.Get("AppFontScale", "auto"));
                 using (var mainForm = new MainForm())
                 {
                     Application.Run(mainForm);
