@@ -189,6 +189,7 @@ namespace OMR.App
         {
             // إجبار واجهات WinForms على استخدام الشهر الميلادي (لا هجري) لظهور التواريخ صحيحة
             var greg = CultureInfo.GetCultureInfo("ar-SA").Clone() as CultureInfo;
+            if (!greg.OptionalCalendars.OfType<GregorianCalendar>().Any()) greg.DateTimeFormat = (DateTimeFormatInfo)CultureInfo.GetCultureInfo("ar-EG").DateTimeFormat.Clone(); // Mono's ar-SA knows only Umm al-Qura
             greg.DateTimeFormat.Calendar = new GregorianCalendar();
             greg.NumberFormat.DigitSubstitution = DigitShapes.None;
             CultureInfo.DefaultThreadCurrentCulture = greg;
