@@ -43,12 +43,12 @@ namespace OMR.App.Modern.RJForms
         /// <summary>يجعل السحب على العنصر يحرّك النافذة (شريط العنوان).</summary>
         protected void MakeDraggable(Control handle)
         {
-            var start = Point.Empty;
-            handle.MouseDown += (s, e) => start = e.Location;
+            Point start = Point.Empty, origin = Point.Empty;
+            handle.MouseDown += (s, e) => { start = Cursor.Position; origin = Location; };
             handle.MouseMove += (s, e) =>
             {
                 if (e.Button == MouseButtons.Left && TopLevel && WindowState == FormWindowState.Normal)
-                    Location = new Point(Left + e.X - start.X, Top + e.Y - start.Y);
+                    Location = new Point(origin.X + Cursor.Position.X - start.X, origin.Y + Cursor.Position.Y - start.Y);
             };
         }
 

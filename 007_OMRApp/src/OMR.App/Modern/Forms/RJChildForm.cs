@@ -8,7 +8,7 @@ using OMR.App.UI;
 namespace OMR.App.Modern.RJForms
 {
     /// <summary>
-    /// نافذة فرعية لها شريط عنوان خاص (أيقونة، عنوان، مساعدة، تصغير، تكبير، إغلاق) ومنطقة محتوى pnlClientArea.
+    /// نافذة فرعية لها شريط عنوان خاص (عنوان، مساعدة، تصغير، تكبير، إغلاق) ومنطقة محتوى pnlClientArea.
     /// تُعرض داخل سطح مكتب النافذة الرئيسية أو كنافذة حوار مستقلة.
     /// </summary>
     public class RJChildForm : RJBaseForm
