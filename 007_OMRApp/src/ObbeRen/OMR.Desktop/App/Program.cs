@@ -86,12 +86,12 @@ namespace OMR.App
                 return OMR.Core.Entities.UserRole.Admin;
             if (role.Equals("Operator", StringComparison.OrdinalIgnoreCase) || role == "1")
                 return OMR.Core.Entities.UserRole.Operator;
-            return OMR.Core.Entities.UserRole.Viewer;
+            return OMR.Core.Entities.UserRole.Reviewer;
         }
 
         public static void EndApiSession()
         {
-            RemoteAuth?.SignOut(deleteDeviceSession:false);
+            RemoteAuth?.SignOut(forgetDevice:false);
             UserSession.End();
             WorkspaceReady = false;
         }
@@ -189,6 +189,7 @@ namespace OMR.App
         {
             // إجبار واجهات WinForms على استخدام الشهر الميلادي (لا هجري) لظهور التواريخ صحيحة
             var greg = CultureInfo.GetCultureInfo("ar-SA").Clone() as CultureInfo;
+            if (!greg.OptionalCalendars.OfType<GregorianCalendar>().Any()) greg.DateTimeFormat = (DateTimeFormatInfo)CultureInfo.GetCultureInfo("ar-EG").DateTimeFormat.Clone(); // Mono's ar-SA knows only Umm al-Qura
             greg.DateTimeFormat.Calendar = new GregorianCalendar();
             greg.NumberFormat.DigitSubstitution = DigitShapes.None;
             CultureInfo.DefaultThreadCurrentCulture = greg;
@@ -223,6 +224,8 @@ namespace OMR.App
                 {
                     if (login.ShowDialog() != DialogResult.OK) break; // أغلق المستخدم
                 }
+                // مظهر المدرسة المحفوظ (الوضع الداكن والخط وحجمه) قبل بناء النافذة الرئيسية.
+                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", "Sakkal Majalla"), AppServices.Settings.Get("AppFontScale", "auto"));
                 using (var mainForm = new MainForm())
                 {
                     Application.Run(mainForm);
