@@ -30,7 +30,7 @@ namespace OMR.App.Forms
             var logo = new PictureBox { Image = BrandAssets.Load("brand-logo.jpg"), SizeMode = PictureBoxSizeMode.Zoom, Dock = DockStyle.Top, Height = 110 };
             logo.Disposed += (_, _) => logo.Image?.Dispose();
             var table = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true, Padding = new Padding(16, 12, 16, 0) };
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 160));
+            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
             var saved = AppServices.RemoteAuth.LoadSaved();
