@@ -51,6 +51,8 @@ namespace OMR.Tests.App
                 Assert.Equal(((OMR.App.Views.BaseView)views[key]).Title, header.Text);
             }
             Assert.Equal(count, views.Count);
+            typeof(MainForm).GetMethod("OnShortcut", Private).Invoke(form, new object[] { form, new KeyEventArgs(Keys.Control | Keys.D2) });
+            Assert.Equal(((OMR.App.Views.BaseView)views[role == UserRole.Admin ? "templates" : "review"]).Title, header.Text);
             form.Navigate("users");
             Assert.Equal(role == UserRole.Admin, views.ContainsKey("users"));
         }

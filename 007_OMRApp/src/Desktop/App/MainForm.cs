@@ -38,6 +38,7 @@ var path=new System.Windows.Forms.Label{Dock=System.Windows.Forms.DockStyle.Bott
   var items_panel=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,AutoScroll=true,BackColor=Theme.Sidebar};
   foreach(var item in items.Where(i=>i.visible).Reverse())
   { var b=NavButton(item.text,item.key);b.Dock=System.Windows.Forms.DockStyle.Top;items_panel.Controls.Add(b); }
+  _navButtons.Reverse(); // Ctrl+1…9 تتبع ترتيب القائمة من الأعلى
   var btnExit=NavButton("تسجيل الخروج",null);btnExit.Dock=System.Windows.Forms.DockStyle.Bottom;btnExit.ForeColor=System.Drawing.Color.FromArgb(255,170,170);
   btnExit.Click+=(s,e)=>{if(!UiKit.Confirm("هل تريد تسجيل الخروج؟","تأكيد"))return;AppServices.Audit.Log("تسجيل خروج");LogoutRequested=true;Close();};
   _sidebar.Controls.Add(items_panel);
