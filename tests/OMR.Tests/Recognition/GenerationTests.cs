@@ -87,20 +87,9 @@ namespace OMR.Tests.Recognition
 
     internal static class GeneratedSheet
     {
-        /// <summary>The project TemplatesView.DefaultProject gives a new template (the tests don't reference OMR.App).</summary>
-        public static TemplateProject DefaultProject()
-        {
-            var p = new TemplateProject { Name = "اختبار" };
-            p.Elements.Add(new LabelElement { Name = "العنوان", Text = p.Name, X = 45, Y = 8, Width = 120, Height = 12, FontSizePt = 16, Bold = true, Alignment = 1 });
-            p.Elements.Add(new BarcodeElement { Name = "رمز", X = 172, Y = 8, Width = 24, Height = 30 });
-            p.Elements.Add(new TextFieldElement { Name = "الاسم", Label = "اسم الطالب:", X = 25, Y = 32, Width = 120, Height = 10 });
-            p.Elements.Add(new BoxElement { Name = "إطار", X = 14, Y = 52, Width = 182, Height = 228 });
-            p.Elements.Add(new BubbleBlockElement { Name = "مجموعة1", X = 110, Y = 58, Width = 80, Height = 215, StartNumber = 1, QuestionCount = 25, OptionsCount = 4 });
-            p.Elements.Add(new BubbleBlockElement { Name = "مجموعة2", X = 22, Y = 58, Width = 80, Height = 215, StartNumber = 26, QuestionCount = 25, OptionsCount = 4 });
-            int z = 0;
-            foreach (var e in p.Elements) e.ZOrder = z++;
-            return p;
-        }
+        /// <summary>The project TemplatesView gives a new template.</summary>
+        public static TemplateProject DefaultProject() => (TemplateProject)typeof(OMR.App.Views.TemplatesView)
+            .GetMethod("DefaultProject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { "اختبار" });
 
         public static TemplatePattern Pattern(string folder) =>
             JsonConvert.DeserializeObject<TemplatePattern>(File.ReadAllText(Path.Combine(folder, "AnswerSheet.omr")));
