@@ -87,9 +87,9 @@ namespace OMR.App.Forms
             _class.Text = existing?.ClassName ?? "";
 
             RefillCascade();
-            _grade.SelectedIndexChanged += (_, _) => RefillCascade();
+            _grade.SelectedIndexChanged += (_, _) => { if (!_cascading) RefillCascade(); };
             _grade.TextChanged += (_, _) => { if (!_cascading) RefillCascade(); };
-            _section.SelectedIndexChanged += (_, _) => RefillCascade();
+            _section.SelectedIndexChanged += (_, _) => { if (!_cascading) RefillCascade(); };
             _section.TextChanged += (_, _) => { if (!_cascading) RefillCascade(); };
         }
 

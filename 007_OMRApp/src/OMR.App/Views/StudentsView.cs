@@ -141,6 +141,7 @@ namespace OMR.App.Views
                 if (existing != null && existing.Id != item.Id)
                 {
                     UiKit.Warn($"الكود «{dlg.Value.Code}» مستخدم لطالب آخر.", "تنبيه");
+                    Reload(); // الحوار عدّل السجل نفسه؛ يُعاد تحميله من القاعدة
                     return;
                 }
                 AppServices.Students.Update(dlg.Value);
