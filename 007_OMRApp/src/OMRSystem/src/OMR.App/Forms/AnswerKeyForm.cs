@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using OMR.App.UI;
 using OMR.Common;
+using OMR.Common.Extensions;
 using OMR.Core.Designer;
 using OMR.Core.Entities;
 using OMR.Core.Recognition;
@@ -238,7 +239,7 @@ namespace OMR.App.Forms
         private void ApplyQuick(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return;
-            input = input.Trim().ToUpperInvariant();
+            input = input.Trim().ToUpperInvariant().NormalizeDigits();
             if (input.Contains("="))
             {
                 foreach (var part in input.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
