@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using OMR.App.UI;
 using OMR.Common;
+using OMR.Common.Extensions;
 using OMR.Core;
 using OMR.Core.Designer;
 using OMR.Core.Entities;
@@ -331,7 +332,7 @@ namespace OMR.App.Views
         private void AssignStudent()
         {
             if (_current == null) return;
-            var code = _studentCode.Text.Trim();
+            var code = _studentCode.Text.NormalizeDigits().Trim();
             if (code.Length == 0) { UiKit.Warn("أدخل كود الطالب.", "تنبيه"); return; }
             var student = AppServices.Students.GetByCode(code);
             if (student == null)
