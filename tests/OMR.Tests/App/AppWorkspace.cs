@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Windows.Forms;
 using OMR.App;
 using OMR.App.UI;
 using OMR.Core;
@@ -21,5 +23,16 @@ namespace OMR.Tests.App
             UserSession.Start(user);
             return user;
         }
+    }
+
+    /// <summary>
+    /// Posts awaited work to a screen's own thread, as the program's UI thread does. Mono's WinForms context posts to
+    /// the thread of the process's first control, which in a test run is another test's thread-pool thread.
+    /// </summary>
+    public sealed class ScreenContext : SynchronizationContext
+    {
+        private readonly Control _screen;
+        public ScreenContext(Control screen) => _screen = screen;
+        public override void Post(SendOrPostCallback d, object state) => _screen.BeginInvoke(d, new[] { state });
     }
 }

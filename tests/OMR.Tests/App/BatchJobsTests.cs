@@ -432,13 +432,6 @@ namespace OMR.Tests.App
         private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         /// <summary>Posts to the screen's thread (Mono's WinForms context posts to its first control's thread, not always the test's).</summary>
-        private sealed class ScreenContext : SynchronizationContext
-        {
-            private readonly Control _screen;
-            public ScreenContext(Control screen) => _screen = screen;
-            public override void Post(SendOrPostCallback d, object state) => _screen.BeginInvoke(d, new[] { state });
-        }
-
         /// <summary>Answers Mono's common dialogs as MessageBoxes answers boxes: a file dialog by its name box and Open button (its image
         /// thumbnails stopped a tick before: Mono deadlocks closing on them), a folder dialog by its folder, a print dialog by OK.</summary>
         private sealed class Dialogs : IDisposable

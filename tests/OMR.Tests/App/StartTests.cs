@@ -26,7 +26,10 @@ namespace OMR.Tests.App
             var stages = new List<int>();
             using var splash = new SplashForm(progress => Task.Run(() => init(new Recorder(progress, stages))));
 
-            Assert.Equal(DialogResult.Cancel, splash.ShowDialog());
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new ScreenContext(splash));
+            try { Assert.Equal(DialogResult.Cancel, splash.ShowDialog()); }
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
             Assert.Contains("لم تقبل محركات القراءة التراخيص المدمجة", splash.StartupException.Message);
             Assert.Equal(new[] { 0, 1, 3 }, stages);
             Assert.True(Directory.Exists(AppPaths.Logs));
