@@ -230,7 +230,7 @@ namespace OMR.Acquisition
                 for (int x = 0; x < w; x += 2)
                 {
                     if (!img[x, y]) continue;
-                    int ny = (int)(y * c - x * s) + w;
+                    int ny = ((int)(y * c - x * s) + w) / 2;
                     if (ny >= 0 && ny < bins.Length) bins[ny]++;
                 }
             double mean = 0;

@@ -134,9 +134,16 @@ namespace OMR.Tests.Acquisition
                 {
                     g.Clear(Color.White);
                     g.TranslateTransform(400, 500);
-                    g.RotateTransform(3);
+                    g.RotateTransform(2.5f);
                     g.TranslateTransform(-400, -500);
-                    for (int y = 100; y <= 900; y += 100) g.FillRectangle(Brushes.Black, 60, y - 4, 680, 8);
+                    // a page of text and answer bubbles, with one thin rule to measure the tilt by
+                    using var font = new Font(FontFamily.GenericSansSerif, 11);
+                    foreach (int y in Enumerable.Range(0, 41).Select(r => 60 + r * 22).Where(y => Math.Abs(y - 500) > 80))
+                    {
+                        g.DrawString("السؤال " + y / 22 + " اختر الإجابة الصحيحة", font, Brushes.Black, 440, y - 9);
+                        for (int o = 0; o < 4; o++) g.DrawEllipse(Pens.Black, 80 + o * 60, y - 8, 16, 16);
+                    }
+                    g.FillRectangle(Brushes.Black, 60, 495, 680, 2);
                 }
                 bmp.Save(input, ImageFormat.Png);
             }
