@@ -36,6 +36,8 @@ namespace OMR.Tests.Recognition
                 Sheets = new SheetRepository(db);
                 Processor = new BatchProcessor(Batches, Sheets, Exams, Templates, Students, new RecognitionService(new OcrService()));
                 Generation = new TemplateGenerationService(AppPaths.Templates);
+                // the designer's «قيمة منطقية (غياب)» beside the name field
+                Project.Elements.Add(new OMR.Core.Designer.BooleanElement { Name = "غياب", X = 152, Y = 32, Width = 8, Height = 8 });
 
                 Template = new Template { Name = Project.Name, ProjectJson = JsonHelper.Serialize(Project) };
                 Template.Id = Templates.Insert(Template);
@@ -80,15 +82,17 @@ namespace OMR.Tests.Recognition
             var full = school.Scan(personal[0], Key);
             var newcomer = school.Scan(personal[1], wrongTen);
             var anonymous = school.Scan(Path.Combine(school.Template.OutputDir!, "AnswerSheet.png"), multi);
-            var batchId = school.Batch(full, newcomer, anonymous);
+            var absent = school.Scan(personal[0], new Dictionary<string, string> { ["غياب"] = "1" });
+            var batchId = school.Batch(full, newcomer, anonymous, absent);
 
             var result = await school.Processor.ProcessBatchAsync(batchId, null, CancellationToken.None);
 
             Assert.True(result.Success, result.Message);
-            Assert.Equal((3, 1, 2, 0), (result.Value.Done, result.Value.Recognized, result.Value.NeedsReview, result.Value.Errors));
+            Assert.Equal((4, 2, 2, 0), (result.Value.Done, result.Value.Recognized, result.Value.NeedsReview, result.Value.Errors));
             Assert.Equal(BatchStatus.Completed, school.Batches.GetById(batchId).Status);
             var sheets = school.Sheets.GetByBatch(batchId).ToDictionary(s => s.ImageOriginal!);
-            Assert.All(sheets.Values, s => Assert.Equal(SheetStatus.NeedsReview, s.Status));
+            Assert.All(new[] { full, newcomer, anonymous }, s => Assert.Equal(SheetStatus.NeedsReview, sheets[s].Status));
+            Assert.Equal((SheetStatus.Recognized, "غائب", known.Id), (sheets[absent].Status, school.Sheets.GetScore(sheets[absent].Id).Grade, sheets[absent].StudentId));
 
             var first = sheets[full];
             Assert.Equal(known.Id, first.StudentId);

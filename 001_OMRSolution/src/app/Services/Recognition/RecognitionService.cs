@@ -137,6 +137,14 @@ namespace OMR.Recognition
                         data.EssayScore += points;
                 }
 
+                // دائرة الغياب/نعم-لا: القيمة المظلّلة "1"
+                foreach (var boolean in _project.Elements.OfType<BooleanElement>().Where(b => b.Visible))
+                {
+                    bool marked = values.TryGetValue(boolean.Name ?? boolean.Id, out string mark) && mark == "1";
+                    data.BooleanValues[boolean.Name ?? boolean.Id] = marked;
+                    if (marked && boolean.Purpose == BooleanPurpose.Absence) data.IsAbsent = true;
+                }
+
                 // OCR لخانة الاسم إن وُجدت في التصميم
                 var nameField = _project.Elements.OfType<TextFieldElement>()
                     .FirstOrDefault(f => f.ReadWithOcr && f.Kind == HeaderFieldKind.StudentName);
