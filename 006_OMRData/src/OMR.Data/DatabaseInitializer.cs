@@ -202,6 +202,8 @@ CREATE TABLE IF NOT EXISTS Settings (
             int current = conn.ExecuteScalar<int?>("SELECT MAX(Version) FROM SchemaVersions") ?? 0;
             if (current >= CurrentSchemaVersion) return;
 
+            // يُعاد بناء جدول الفصول بإسقاطه؛ ولو بقيت المفاتيح الخارجية مفعّلة لفرّغ الإسقاط ClassId في Exams
+            conn.Execute("PRAGMA foreign_keys=OFF;");
             using (var tx = conn.BeginTransaction())
             {
                 if (current < 2 && current > 0)
@@ -227,6 +229,7 @@ CREATE TABLE IF NOT EXISTS Settings (
                     new { v = CurrentSchemaVersion, t = DateTime.Now }, transaction: tx);
                 tx.Commit();
             }
+            conn.Execute("PRAGMA foreign_keys=ON;");
             Log.Db("ترقية المخطط", $"من الإصدار {current} إلى {CurrentSchemaVersion}");
         }
 

@@ -1,3 +1,4 @@
+using Dapper;
 using OMR.Core.Entities;
 using OMR.Data;
 using OMR.Data.Repositories;
@@ -68,6 +69,27 @@ namespace OMR.Tests.Data
             subjects.Delete(sub); classes.Delete(c);
             Assert.Empty(subjects.GetAll());
             Assert.Empty(classes.GetAll());
+        }
+
+        [Fact]
+        public void Upgrading_a_version_2_database_keeps_the_class_of_each_exam()
+        {
+            var db = new ConnectionFactory(Path.Combine(TestWorkspace.NewFolder(), "omr.db"));
+            using (var conn = db.Open())
+                conn.Execute(@"CREATE TABLE SchemaVersions (Version INTEGER PRIMARY KEY, AppliedAt TEXT NOT NULL);
+                    INSERT INTO SchemaVersions VALUES (2, '2024-09-01');
+                    CREATE TABLE Students (Id INTEGER PRIMARY KEY AUTOINCREMENT, Code TEXT NOT NULL UNIQUE, Name TEXT NOT NULL, ClassName TEXT);
+                    CREATE TABLE Classes (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL, Grade TEXT, IsActive INTEGER NOT NULL DEFAULT 1);
+                    CREATE TABLE Exams (Id INTEGER PRIMARY KEY AUTOINCREMENT, TemplateId INTEGER, ClassId INTEGER REFERENCES Classes(Id) ON DELETE SET NULL);
+                    INSERT INTO Classes (Name, Grade) VALUES ('1أ', 'الأول');
+                    INSERT INTO Exams (TemplateId, ClassId) VALUES (1, 1);");
+
+            new DatabaseInitializer(db).Initialize();
+
+            using (var conn = db.Open())
+                Assert.Equal(1L, conn.ExecuteScalar<long?>("SELECT ClassId FROM Exams"));
+            var cls = new ClassRepository(db).GetById(1);
+            Assert.Equal(("1أ", "الأول", true), (cls.Name, cls.Grade, cls.IsActive));
         }
 
         [Fact]
