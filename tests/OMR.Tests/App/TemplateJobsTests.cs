@@ -157,10 +157,14 @@ namespace OMR.Tests.App
             Assert.Contains("تداخل في أرقام الأسئلة", boxes.Texts.Last());
 
             // the grid sets the value, then raises PropertyValueChanged with the old one (as on Windows; Mono's grid passes the new one)
-            GridItem Find(GridItem i) => i.PropertyDescriptor?.Name == "StartNumber" ? i : i.GridItems.Cast<GridItem>().Select(Find).FirstOrDefault(x => x != null);
-            var root = grid.SelectedGridItem;
-            while (root.Parent != null) root = root.Parent;
-            var startNumber = Find(root);
+            GridItem Find(GridItem i, string name) => i.PropertyDescriptor?.Name == name ? i : i.GridItems.Cast<GridItem>().Select(x => Find(x, name)).FirstOrDefault(x => x != null);
+            GridItem Row(string name)
+            {
+                var root = grid.SelectedGridItem;
+                while (root.Parent != null) root = root.Parent;
+                return Find(root, name);
+            }
+            var startNumber = Row("StartNumber");
             startNumber.PropertyDescriptor.SetValue(copy, 51);
             Call(grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(startNumber, 1));
             Key(f, Keys.Control | Keys.Z);    // a property edit is undone and redone like any other
@@ -168,6 +172,15 @@ namespace OMR.Tests.App
             Key(f, Keys.Control | Keys.Y);
             Command(f, "فحص القالب");
             Assert.Equal("القالب سليم.\nإجمالي الأسئلة: 75", boxes.Texts.Last());
+
+            Drag(f, 3, 45, 30, 60);           // a rubber band over the frame and مجموعة2: one grid row edits both
+            var selected = grid.SelectedObjects.Cast<TemplateElement>().ToArray();
+            Assert.Equal(new[] { "إطار", "مجموعة2" }, selected.Select(e => e.Name));
+            foreach (var e in selected) e.Locked = true;
+            Call(grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(Row("Locked"), false));
+            Assert.All(selected, e => Assert.True(e.Locked));
+            Key(f, Keys.Control | Keys.Z);
+            Assert.DoesNotContain(Field<TemplateProject>(f, "_project").Elements, e => e.Locked);
 
             Key(f, Keys.Control | Keys.S);
             Assert.Equal(2, AppServices.Templates.GetById(t.Id).Version);

@@ -374,10 +374,12 @@ namespace OMR.App.Forms
         private void RecordPropertyChange(PropertyGrid grid, PropertyValueChangedEventArgs change)
         {
             if (change.ChangedItem.PropertyDescriptor == null || grid.SelectedObject == null) return;
-            object newValue = change.ChangedItem.PropertyDescriptor.GetValue(grid.SelectedObject);
-            change.ChangedItem.PropertyDescriptor.SetValue(grid.SelectedObject, change.OldValue);
+            // مع تحديد عدة عناصر يُعاد كل عنصر بواصف خاصيته هو، لا بواصف الصف المشترك
+            var targets = grid.SelectedObjects.Select(o => (o, property: System.ComponentModel.TypeDescriptor.GetProperties(o)[change.ChangedItem.PropertyDescriptor.Name])).ToArray();
+            object newValue = targets[0].property.GetValue(grid.SelectedObject);
+            foreach (var (o, property) in targets) property.SetValue(o, change.OldValue);
             PushUndo();
-            change.ChangedItem.PropertyDescriptor.SetValue(grid.SelectedObject, newValue);
+            foreach (var (o, property) in targets) property.SetValue(o, newValue);
         }
 
         protected override void Dispose(bool disposing)
