@@ -35,7 +35,7 @@ namespace OMR.Acquisition
 
         // رموز خطأ WIA
         private const uint ErrorPaperEmpty = 0x80210003;  // WIA_ERROR_PAPER_EMPTY
-        private const uint ErrorNoMorePages = 0x80210001;
+        private const uint ErrorNoMorePages = 0x00210001; // WIA_STATUS_END_OF_MEDIA (0x80210001 هو الخطأ العام)
         #endregion
 
         #region تعداد الماسحات
@@ -123,8 +123,8 @@ namespace OMR.Acquisition
                     TrySetProperty(item.Properties, PropDpiX, options.Dpi);
                     TrySetProperty(item.Properties, PropDpiY, options.Dpi);
                     TrySetProperty(item.Properties, PropColorMode,
-                        options.ColorMode == ScanColorMode.Color ? 0
-                            : options.ColorMode == ScanColorMode.Grayscale ? 2 : 3);
+                        options.ColorMode == ScanColorMode.Color ? 1
+                            : options.ColorMode == ScanColorMode.Grayscale ? 2 : 4);
 
                     // مسح الصفحة — Transfer يُرجع صورة WIA
                     dynamic imageFile;
