@@ -376,7 +376,7 @@ namespace OMR.App.Forms
             if (change.ChangedItem.PropertyDescriptor == null || grid.SelectedObject == null) return;
             // مع تحديد عدة عناصر يُعاد كل عنصر بواصف خاصيته هو، لا بواصف الصف المشترك
             var targets = grid.SelectedObjects.Select(o => (o, property: System.ComponentModel.TypeDescriptor.GetProperties(o)[change.ChangedItem.PropertyDescriptor.Name])).ToArray();
-            object newValue = targets[0].property.GetValue(grid.SelectedObject);
+            object newValue = targets[0].property.GetValue(targets[0].o);
             foreach (var (o, property) in targets) property.SetValue(o, change.OldValue);
             PushUndo();
             foreach (var (o, property) in targets) property.SetValue(o, newValue);
