@@ -96,9 +96,9 @@ namespace OMR.Core.Designer
                         if (s.Length > 0) labels.Add(s);
                     }
                 }
-                var a = new[] { "A", "B", "C", "D", "E", "F", "G", "H", "I", "J", "K", "L" };
-                var ar = new[] { "أ", "ب", "ج", "د", "هـ", "و", "ز", "ح", "ط", "ي", "ك", "ل" };
-                var src = ArabicLabels ? ar : a;
+                var latin = new[] { "A", "B", "C", "D", "E", "F", "G", "H", "I", "J", "K", "L" };
+                var arabic = new[] { "أ", "ب", "ج", "د", "هـ", "و", "ز", "ح", "ط", "ي", "ك", "ل" };
+                var src = ArabicLabels ? arabic : latin;
                 for (int i = labels.Count; i < OptionsCount && i < src.Length; i++)
                     labels.Add(src[i]);
                 return labels;
