@@ -225,7 +225,7 @@ namespace OMR.App
                     if (login.ShowDialog() != DialogResult.OK) break; // أغلق المستخدم
                 }
                 // مظهر المدرسة المحفوظ (الوضع الداكن والخط وحجمه) قبل بناء النافذة الرئيسية.
-                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", "Sakkal Majalla"), AppServices.Settings.Get("AppFontScale", "auto"));
+                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", AppTypography.DefaultFamily), AppServices.Settings.Get("AppFontScale", "auto"));
                 using (var mainForm = new MainForm())
                 {
                     Application.Run(mainForm);
@@ -264,7 +264,7 @@ namespace OMR.App
                 throw new InvalidOperationException("لم تقبل محركات القراءة التراخيص المدمجة. راجع سجل التطبيق.");
 
             progress.Report(new StartupStatus("تجهيز شاشة الدخول…", 4));
-            Theme.Initialize(false, "Sakkal Majalla", "auto");
+            Theme.Initialize(false, AppTypography.DefaultFamily, "auto");
 
             progress.Report(new StartupStatus("اكتمل التحميل", 5));
         }
