@@ -168,8 +168,8 @@ namespace OMR.App
             Recognition.DualPass = Settings.Get("DualPassRecognition", "1") == "1";
             Recognition.PickDarkestOnMultiMark = Settings.Get("PickDarkestOnMultiMark", "0") == "1";
             BatchProcessing.MaxParallelism = GetInt("Parallelism", 0);
-            if (Import is ImportService is_)
-                is_.PdfRenderDpi = GetInt("ScanDpi", 300).Clamp(100, 600);
+            if (Import is ImportService importService)
+                importService.PdfRenderDpi = GetInt("ScanDpi", 300).Clamp(100, 600);
         }
 
         public static int GetInt(string key, int fallback)
