@@ -168,8 +168,8 @@ namespace OMR.App
             Recognition.DualPass = Settings.Get("DualPassRecognition", "1") == "1";
             Recognition.PickDarkestOnMultiMark = Settings.Get("PickDarkestOnMultiMark", "0") == "1";
             BatchProcessing.MaxParallelism = GetInt("Parallelism", 0);
-            if (Import is ImportService is_)
-                is_.PdfRenderDpi = GetInt("ScanDpi", 300).Clamp(100, 600);
+            if (Import is ImportService importService)
+                importService.PdfRenderDpi = GetInt("ScanDpi", 300).Clamp(100, 600);
         }
 
         public static int GetInt(string key, int fallback)
@@ -225,7 +225,7 @@ namespace OMR.App
                     if (login.ShowDialog() != DialogResult.OK) break; // أغلق المستخدم
                 }
                 // مظهر المدرسة المحفوظ (الوضع الداكن والخط وحجمه) قبل بناء النافذة الرئيسية.
-                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", "Sakkal Majalla"), AppServices.Settings.Get("AppFontScale", "auto"));
+                Theme.Initialize(AppServices.Settings.Get("DarkMode", "0") == "1", AppServices.Settings.Get("AppFontFamily", AppTypography.DefaultFamily), AppServices.Settings.Get("AppFontScale", "auto"));
                 using (var mainForm = new MainForm())
                 {
                     Application.Run(mainForm);
@@ -264,7 +264,7 @@ namespace OMR.App
                 throw new InvalidOperationException("لم تقبل محركات القراءة التراخيص المدمجة. راجع سجل التطبيق.");
 
             progress.Report(new StartupStatus("تجهيز شاشة الدخول…", 4));
-            Theme.Initialize(false, "Sakkal Majalla", "auto");
+            Theme.Initialize(false, AppTypography.DefaultFamily, "auto");
 
             progress.Report(new StartupStatus("اكتمل التحميل", 5));
         }
