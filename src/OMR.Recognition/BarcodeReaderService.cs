@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using OMR.Common.Logging;
 using ZXing;
-using zxinLum = ZXing.LuminanceSource;
 using OMR.Core;
 using OMR.Core.Designer;
 
@@ -70,7 +69,7 @@ public static partial class BarcodeReaderService
     /// <summary>
     /// يحول Bitmap إلى LuminanceSource مع مراعاة عرض الصف (stride).
     /// </summary>
-    private static zxinLum? CreateLuminanceSource(Bitmap bitmap)
+    private static LuminanceSource? CreateLuminanceSource(Bitmap bitmap)
     {
         var rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
         var data = bitmap.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
