@@ -159,7 +159,7 @@ public class BatchProcessor : IBatchProcessor
         var counters = _sheets.GetCounters(batchId);
         var finalStatus = token.IsCancellationRequested
             ? BatchStatus.Cancelled
-            : counters.Item4 > 0 ? BatchStatus.CompletedWithErrors : BatchStatus.Completed;
+            : counters.error > 0 ? BatchStatus.CompletedWithErrors : BatchStatus.Completed;
         _batches.UpdateStatus(batchId, finalStatus);
 
         var result = new BatchProgress
