@@ -155,7 +155,7 @@ namespace OMR.Recognition
             double radius = Math.Min(cellW, cellH) * 0.32;
             if (radius < 3) radius = 3;
 
-            Boolean rtlOrder = element is BubbleBlockElement ? ((BubbleBlockElement)element).RtlOptions : element is ScoreBubbleElement ? ((ScoreBubbleElement)element).RtlOrder : true;
+            Boolean rtlOrder = element is BubbleBlockElement block ? block.RtlOptions : element is ScoreBubbleElement score ? score.RtlOrder : true;
             double[] darkness = new double[colCount];
             for (Int32 c = 0; c < colCount; c++)
             {
