@@ -72,8 +72,8 @@ namespace OMR.Recognition
             var blobs = allBlobs
                 .Where(b =>
                 {
-                    float area = (b.W + b.H) / 2f;
-                    return area >= bubbleSize * 0.72f && area <= bubbleSize * 1.4f
+                    float size = (b.W + b.H) / 2f;
+                    return size >= bubbleSize * 0.72f && size <= bubbleSize * 1.4f
                         ;
                 })
                 .ToList();
