@@ -76,8 +76,8 @@ namespace OMR.Recognition
                 Dictionary<string, string> altValues = null;
                 if (_dualPass)
                 {
-                    int alt = Math.Min(_threshold + 12, 90);
-                    var altResult = _processor.Recognize(imagePath, alt);
+                    int altThreshold = Math.Min(_threshold + 12, 90);
+                    var altResult = _processor.Recognize(imagePath, altThreshold);
                     altValues = ParseElementValues(altResult.GetJson(), altResult.GetCsv());
                 }
 
