@@ -107,7 +107,7 @@ namespace OMR.Reporting
             }
         }
 
-        private static string D(DateTime d) =>
+        private static string FormatDate(DateTime d) =>
             d.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
 
         public ReportDocument BuildStudentReport(
@@ -117,7 +117,7 @@ namespace OMR.Reporting
             var doc = new ReportDocument
             {
                 Title = "تقرير درجة طالب",
-                Subtitle = exam.Title + " — " + exam.SubjectName + " — " + D(exam.ExamDate)
+                Subtitle = exam.Title + " — " + exam.SubjectName + " — " + FormatDate(exam.ExamDate)
             };
             doc.AddSummary(
                 ("الطالب", sheet.StudentName ?? "غير معروف"),
@@ -161,7 +161,7 @@ namespace OMR.Reporting
             var doc = new ReportDocument
             {
                 Title = "كشف درجات",
-                Subtitle = exam.Title + " — " + exam.SubjectName + " — " + D(exam.ExamDate)
+                Subtitle = exam.Title + " — " + exam.SubjectName + " — " + FormatDate(exam.ExamDate)
             };
             doc.AddSummary(
                 ("عدد الأوراق", stats.Count.ToString()),
@@ -206,7 +206,7 @@ namespace OMR.Reporting
             var doc = new ReportDocument
             {
                 Title = "تحليل الأسئلة",
-                Subtitle = exam.Title + " — " + D(exam.ExamDate)
+                Subtitle = exam.Title + " — " + FormatDate(exam.ExamDate)
             };
             doc.AddSection("مؤشرات الأسئلة");
             var table = new ReportTable
@@ -239,7 +239,7 @@ namespace OMR.Reporting
             var doc = new ReportDocument
             {
                 Title = "توزيع الدرجات",
-                Subtitle = exam.Title + " — " + D(exam.ExamDate)
+                Subtitle = exam.Title + " — " + FormatDate(exam.ExamDate)
             };
             doc.AddSummary(
                 ("عدد الأوراق", stats.Count.ToString()),
@@ -272,7 +272,7 @@ namespace OMR.Reporting
             var doc = new ReportDocument
             {
                 Title = "الحالات المُحالة للمراجعة اليدوية",
-                Subtitle = exam.Title + " — " + D(exam.ExamDate)
+                Subtitle = exam.Title + " — " + FormatDate(exam.ExamDate)
             };
             doc.AddSection($"عدد الحالات: {sheets.Count}");
             var t = new ReportTable
@@ -310,7 +310,7 @@ namespace OMR.Reporting
             };
             doc.AddSummary(
                 ("الاختبار", exam.Title),
-                ("تاريخ الدفعة", D(batch.CreatedAt) + " " + batch.CreatedAt.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
+                ("تاريخ الدفعة", FormatDate(batch.CreatedAt) + " " + batch.CreatedAt.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
                 ("إجمالي الأوراق", counters.Total.ToString()),
                 ("مصحّح", counters.Success.ToString()),
                 ("بانتظار المراجعة", counters.Review.ToString()),
@@ -334,7 +334,7 @@ namespace OMR.Reporting
                 ("الاسم", sheet.StudentName ?? "غير معروف"),
                 ("الكود", sheet.StudentCode ?? sheet.Barcode ?? "—"),
                 ("المادة", exam.SubjectName ?? "—"),
-                ("التاريخ", D(exam.ExamDate)));
+                ("التاريخ", FormatDate(exam.ExamDate)));
             doc.AddSection("النتيجة");
             doc.AddSummary(
                 ("الدرجة", $"{score.RawScore:0.##} من {score.MaxScore:0.##}"),
