@@ -80,12 +80,12 @@ namespace OMR.Reporting
             var bottomIndices = new HashSet<int>(Enumerable.Range(n - groupSize, groupSize));
 
             // جمع كل الأسئلة
-            var questionNos = ranked
+            var questionGroups = ranked
                 .SelectMany((sheet, index) => sheet.Answers.Select(a => (index, a)))
                 .GroupBy(x => x.a.QuestionNo)
                 .OrderBy(g => g.Key);
 
-            foreach (var qGroup in questionNos)
+            foreach (var qGroup in questionGroups)
             {
                 var qa = new QuestionAnalysis { QuestionNo = qGroup.Key };
                 int highCorrect = 0, lowCorrect = 0, highTotal = 0, lowTotal = 0;
