@@ -45,7 +45,7 @@ namespace OMR.ApiClient
             if (File.Exists(path))
             {
                 try { byte[] raw = ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser); if (raw.Length == 32) return BitConverter.ToString(raw).Replace("-", ""); }
-                catch (CryptographicException) { Log.Warn("تعذرت استعادة هوية الجهاز؛ ستنشأ هوية جديدة ويلزم دخول متصل.", Array.Empty<object>()); }
+                catch (CryptographicException) { Log.Warn("تعذرت استعادة هوية الجهاز؛ ستنشأ هوية جديدة ويلزم دخول متصل."); }
             }
             byte[] created = new byte[32]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(created);
             DpapiSessionStore.AtomicWrite(path, ProtectedData.Protect(created, entropy, DataProtectionScope.CurrentUser));
