@@ -103,11 +103,11 @@ namespace OMR.Acquisition
             string baseName = Path.GetFileNameWithoutExtension(tiffPath);
             using (var image = System.Drawing.Image.FromFile(tiffPath))
             {
-                var guid = new FrameDimension(image.FrameDimensionsList[0]);
-                int frames = image.GetFrameCount(guid);
+                var dimension = new FrameDimension(image.FrameDimensionsList[0]);
+                int frames = image.GetFrameCount(dimension);
                 for (int i = 0; i < frames; i++)
                 {
-                    image.SelectActiveFrame(guid, i);
+                    image.SelectActiveFrame(dimension, i);
                     string dest = UniquePath(targetFolder, $"{baseName}_p{i + 1:D3}", ".png");
                     image.Save(dest, System.Drawing.Imaging.ImageFormat.Png);
                     files.Add(dest);
