@@ -9,7 +9,7 @@ using OMR.Common.Logging;
 namespace OMR.App.Views
 {
     /// <summary>
-    /// شاشة المعالجة (F6-1 و F7): بدء التصحيح لدفعة + شريط تقدّم + إلغاء، مع تحميل الدفعات أولاً.
+    /// شاشة المعالجة: بدء التصحيح لدفعة + شريط تقدّم + إلغاء، مع تحميل الدفعات أولاً.
     /// </summary>
     public class ProcessingView : BaseView
     {
