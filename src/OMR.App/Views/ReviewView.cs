@@ -371,11 +371,11 @@ namespace OMR.App.Views
                 {
                     if (!examCache.TryGetValue(sheet.ExamId, out var ctx))
                     {
-                        var ex = AppServices.Exams.GetById(sheet.ExamId);
-                        var tpl = ex == null ? null : AppServices.Templates.GetById(ex.TemplateId);
+                        var exam = AppServices.Exams.GetById(sheet.ExamId);
+                        var tpl = exam == null ? null : AppServices.Templates.GetById(exam.TemplateId);
                         var proj = JsonHelper.Deserialize<TemplateProject>(tpl?.ProjectJson);
                         ctx = (AppServices.Exams.GetAnswerKey(sheet.ExamId),
-                               JsonHelper.Deserialize<ScoringPolicy>(ex?.ScoringPolicyJson) ?? new ScoringPolicy(),
+                               JsonHelper.Deserialize<ScoringPolicy>(exam?.ScoringPolicyJson) ?? new ScoringPolicy(),
                                proj?.EssayMaxScore ?? 0);
                         examCache[sheet.ExamId] = ctx;
                     }
