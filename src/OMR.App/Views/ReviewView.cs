@@ -139,7 +139,7 @@ namespace OMR.App.Views
             right.Controls.Add(finalBar);
             _answers.BringToFront();
 
-            var imgHost = new Panel
+            _imageHost = new Panel
             {
                 Dock = DockStyle.Fill, AutoScroll = true,
                 BackColor = Color.FromArgb(50, 50, 55)
@@ -147,9 +147,8 @@ namespace OMR.App.Views
             _image = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Dock = DockStyle.Fill };
             // معاينة الصورة دائماً LTR مهما كان اتجاه الواجهة؛ وإلا التصفيف
             // النسبي يضع الأداة في موضع خاطئ عند التمرير الأفقي
-            _imageHost = imgHost;
-            imgHost.RightToLeft = RightToLeft.No;
-            imgHost.Controls.Add(_image);
+            _imageHost.RightToLeft = RightToLeft.No;
+            _imageHost.Controls.Add(_image);
 
             var imageBar = new ToolStrip
             {
@@ -167,7 +166,7 @@ namespace OMR.App.Views
             imageBar.Items.Add(new ToolStripLabel("عرض الورقة"));
             imageBar.Items.Add(_imageZoom);
             var imageArea = new Panel { Dock = DockStyle.Fill };
-            imageArea.Controls.Add(imgHost);
+            imageArea.Controls.Add(_imageHost);
             imageArea.Controls.Add(imageBar);
 
             Controls.Add(imageArea);
