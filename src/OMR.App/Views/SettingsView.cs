@@ -28,12 +28,6 @@ namespace OMR.App.Views
 
         public SettingsView()
         {
-            var contentHost = new Panel
-            {
-                Dock = DockStyle.Fill,
-                AutoScroll = true,
-            };
-
             // ── التمييز والتصحيح ──
             var recognition = Section("إعدادات التمييز والتصحيح", 0);
             recognition.Height = 195;
@@ -144,7 +138,6 @@ namespace OMR.App.Views
                 tabs.TabPages.Add(page);
             }
 
-            contentHost.Dispose(); // لم يعد مستخدماً بعد الانتقال لعلامات التبويب
             Controls.Add(tabs);
             Controls.Add(saveBar);
         }
