@@ -58,8 +58,8 @@ namespace OMR.App.Views
             _fontCombo.DropDownStyle = ComboBoxStyle.DropDown;
             foreach (var family in FontFamily.Families.OrderBy(f => f.Name))
                 _fontCombo.Items.Add(family.Name);
-            if (!_fontCombo.Items.Contains("Sakkal Majalla"))
-                _fontCombo.Items.Insert(0, "Sakkal Majalla");
+            if (!_fontCombo.Items.Contains(AppTypography.DefaultFamily))
+                _fontCombo.Items.Insert(0, AppTypography.DefaultFamily);
             _fontCombo.SelectedIndexChanged += (s, e) => UpdateFontPreview();
             _fontCombo.TextChanged += (s, e) => UpdateFontPreview();
             appearance.Controls.Add(Row("خط التطبيق (بعد إعادة التشغيل):", _fontCombo, 1));
@@ -175,7 +175,7 @@ namespace OMR.App.Views
             _parallelism.Value = AppServices.GetInt("Parallelism", 0);
             _dpi.Value = AppServices.GetInt("ScanDpi", 300);
             _darkMode.Checked = settings.Get("DarkMode", "0") == "1";
-            _fontCombo.Text = settings.Get("AppFontFamily", "Sakkal Majalla");
+            _fontCombo.Text = settings.Get("AppFontFamily", AppTypography.DefaultFamily);
             var scale = settings.Get("AppFontScale", "auto");
             _fontScaleCombo.SelectedIndex = scale switch
             {
@@ -200,7 +200,7 @@ namespace OMR.App.Views
             settings.Set("Parallelism", ((int)_parallelism.Value).ToString());
             settings.Set("ScanDpi", ((int)_dpi.Value).ToString());
             settings.Set("DarkMode", _darkMode.Checked ? "1" : "0");
-            settings.Set("AppFontFamily", _fontCombo.Text.Trim().Length > 0 ? _fontCombo.Text.Trim() : "Sakkal Majalla");
+            settings.Set("AppFontFamily", _fontCombo.Text.Trim().Length > 0 ? _fontCombo.Text.Trim() : AppTypography.DefaultFamily);
             settings.Set("AppFontScale", _fontScaleCombo.SelectedIndex <= 0 ? "auto" : _fontScaleCombo.SelectedItem!.ToString()!.TrimEnd('%'));
             settings.Set("AutoBackupOnExit", _autoBackup.Checked ? "1" : "0");
             AppServices.ApplyStoredSettings();
