@@ -165,7 +165,7 @@ namespace OMR.App.Views
 
             var d = new FieldDialog("المسح الضوئي", 460)
                 .AddCombo("device", "الماسح", devices.Select(x => ((object)x.Id, x.Name)))
-                .AddCombo("color", "الألوان", new[] { ((object)1, "تدرج رمادي (موصى به)"), ((object)0, "أسود وأبيض"), ((object)2, "ألوان") }, 1)
+                .AddCombo("color", "الألوان", new[] { ((object)(int)ScanColorMode.Grayscale, "تدرج رمادي (موصى به)"), ((object)(int)ScanColorMode.BlackWhite, "أسود وأبيض"), ((object)(int)ScanColorMode.Color, "ألوان") }, (int)ScanColorMode.Grayscale)
                 .AddCombo("dpi", "الدقة", new[] { ((object)300, "300 DPI (موصى به)"), ((object)600, "600 DPI") }, AppServices.GetInt("ScanDpi", 300) >= 600 ? 600 : 300)
                 .AddCheck("adf", "وحدة التغذية التلقائية (كل الأوراق)", true);
             if (d.ShowDialog(FindForm()) != DialogResult.OK) return;
