@@ -525,8 +525,8 @@ namespace OMR.App.Forms
             {
                 using (var pen = new Pen(Color.FromArgb(28, 0, 0, 160)))
                 {
-                    for (double x = 5; x < _project.PageWidthMm; x += 5) g.DrawLine(pen, page.X + (float)(x * _zoom), page.Y, page.X + (float)(x * _zoom), page.Bottom);
-                    for (double y = 5; y < _project.PageHeightMm; y += 5) g.DrawLine(pen, page.X, page.Y + (float)(y * _zoom), page.Right, page.Y + (float)(y * _zoom));
+                    for (double x = GridStepMm; x < _project.PageWidthMm; x += GridStepMm) g.DrawLine(pen, page.X + (float)(x * _zoom), page.Y, page.X + (float)(x * _zoom), page.Bottom);
+                    for (double y = GridStepMm; y < _project.PageHeightMm; y += GridStepMm) g.DrawLine(pen, page.X, page.Y + (float)(y * _zoom), page.Right, page.Y + (float)(y * _zoom));
                 }
             }
 
