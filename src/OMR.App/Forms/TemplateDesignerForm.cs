@@ -897,16 +897,16 @@ namespace OMR.App.Forms
         private void ApplyResize(TemplateElement el, RectangleF orig, double dx, double dy, int handle)
         {
             double x = orig.X, y = orig.Y, w = orig.Width, h = orig.Height;
-            bool grows = handle == 2 || handle == 3 || handle == 4;
-            bool moves = handle == 0 || handle == 1 || handle == 2;
+            bool growX = handle == 2 || handle == 3 || handle == 4;
+            bool moveY = handle == 0 || handle == 1 || handle == 2;
             bool growY = handle == 4 || handle == 5 || handle == 6;
             bool moveX = handle == 0 || handle == 6 || handle == 7;
-            if (grows) w = orig.Width + dx;
+            if (growX) w = orig.Width + dx;
             if (growY) h = orig.Height + dy;
             if (moveX) { x = orig.X + dx; w = orig.Width - dx; }
-            if (moves) { y = orig.Y + dy; h = orig.Height - dy; }
+            if (moveY) { y = orig.Y + dy; h = orig.Height - dy; }
             if (w < 3) { w = 3; if (moveX) x = orig.Right - 3; }
-            if (h < 2) { h = 2; if (moves) y = orig.Bottom - 2; }
+            if (h < 2) { h = 2; if (moveY) y = orig.Bottom - 2; }
             el.X = Snap(x).Clamp(0, _project.PageWidthMm - 3);
             el.Y = Snap(y).Clamp(0, _project.PageHeightMm - 2);
             el.Width = Snap(w).Clamp(3, _project.PageWidthMm - el.X);
