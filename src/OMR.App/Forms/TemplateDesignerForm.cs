@@ -207,7 +207,7 @@ namespace OMR.App.Forms
             _inspector.TabPages.AddRange(new[] { propsTab, inspectTab, layersTab, pageTab });
             sidebar.Controls.Add(_inspector);
 
-            var bottomBar = new Panel { Dock = DockStyle.Top, Height = 116, BackColor = Theme.Surface };
+            var topBar = new Panel { Dock = DockStyle.Top, Height = 116, BackColor = Theme.Surface };
             var commands = CommandBar();
             commands.Items.Add(Command("حفظ", (sender, args) => Save(false), Theme.Primary));
             commands.Items.Add(Command("توليد / تجهيز", (sender, args) => Generate(), Theme.Success));
@@ -258,9 +258,9 @@ namespace OMR.App.Forms
                     ? "١ الصفحة   ←   ٢ ارسم مناطق القراءة   ←   ٣ اضبط الخصائص   ←   ٤ تحقق واحفظ"
                     : "أضف العناصر من اللوحة اليمنى • اسحب لتحريكها • Ctrl+S للحفظ • إعداد الورق في تبويب الصفحة"
             };
-            bottomBar.Controls.Add(_workflowHint);
-            bottomBar.Controls.Add(designCommands);
-            bottomBar.Controls.Add(commands);
+            topBar.Controls.Add(_workflowHint);
+            topBar.Controls.Add(designCommands);
+            topBar.Controls.Add(commands);
 
             _canvasHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true, RightToLeft = RightToLeft.No, BackColor = Theme.Background };
             _canvas = new DoubleBufferedPanel { BackColor = Theme.Background };
@@ -285,7 +285,7 @@ namespace OMR.App.Forms
 
             Controls.Add(_canvasHost);
             Controls.Add(_statusLabel);
-            Controls.Add(bottomBar);
+            Controls.Add(topBar);
             Controls.Add(sidebar);
             KeyDown += OnKey;
             FormClosing += (s, e) =>
