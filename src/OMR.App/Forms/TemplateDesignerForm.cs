@@ -175,14 +175,14 @@ namespace OMR.App.Forms
                 RightToLeftLayout = true,
                 Padding = new Point(8, 7)
             };
-            var propsTab = InspectorPage("مناطق القراءة");
+            var toolboxTab = InspectorPage("مناطق القراءة");
             var inspectTab = InspectorPage("الخصائص");
             var layersTab = InspectorPage("الطبقات");
             var pageTab = InspectorPage("الصفحة");
             var toolboxPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
             toolboxPanel.Controls.Add(toolbox);
             toolboxPanel.Controls.Add(toolboxLabel);
-            propsTab.Controls.Add(toolboxPanel);
+            toolboxTab.Controls.Add(toolboxPanel);
             inspectTab.Controls.Add(_properties);
             _layers.Dock = DockStyle.Fill;
             _layers.ItemHeight = Math.Max(28, Theme.FontBase.Height + 10);
@@ -204,7 +204,7 @@ namespace OMR.App.Forms
                 SyncAndRepaint();
             };
             pageTab.Controls.Add(_pageProperties);
-            _inspector.TabPages.AddRange(new[] { propsTab, inspectTab, layersTab, pageTab });
+            _inspector.TabPages.AddRange(new[] { toolboxTab, inspectTab, layersTab, pageTab });
             sidebar.Controls.Add(_inspector);
 
             var topBar = new Panel { Dock = DockStyle.Top, Height = 116, BackColor = Theme.Surface };
