@@ -502,7 +502,7 @@ namespace OMR.App.Forms
 
         private PointF ToMm(Point screen)
         {
-            return new PointF((float)((screen.X - PageRect.X) / _zoom), (float)((screen.Y - PageRect.Y) / _zoom));
+            return new PointF((screen.X - PageRect.X) / _zoom, (screen.Y - PageRect.Y) / _zoom);
         }
 
         private void CanvasPaint(object sender, PaintEventArgs e)
