@@ -171,12 +171,12 @@ namespace OMR.App.Forms
                     entry?.IsCancelled ?? false);
                 // تضييق خيارات الخلية حسب بلوك السؤال
                 var block = _blocks.FirstOrDefault(b => q >= b.StartNumber && q < b.StartNumber + b.QuestionCount);
-                if (block != null && _grid.Rows[rowIndex].Cells[1] is DataGridViewComboBoxCell curc)
+                if (block != null && _grid.Rows[rowIndex].Cells[1] is DataGridViewComboBoxCell correctCell)
                 {
-                    curc.Items.Clear();
-                    curc.Items.Add("");
-                    foreach (var l in block.OptionLabels) curc.Items.Add(l);
-                    if (!curc.Items.Contains(single)) curc.Items.Add(single);
+                    correctCell.Items.Clear();
+                    correctCell.Items.Add("");
+                    foreach (var l in block.OptionLabels) correctCell.Items.Add(l);
+                    if (!correctCell.Items.Contains(single)) correctCell.Items.Add(single);
                 }
             }
         }
