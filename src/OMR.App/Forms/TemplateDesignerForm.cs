@@ -175,14 +175,14 @@ namespace OMR.App.Forms
                 RightToLeftLayout = true,
                 Padding = new Point(8, 7)
             };
-            var propsTab = InspectorPage("مناطق القراءة");
+            var toolboxTab = InspectorPage("مناطق القراءة");
             var inspectTab = InspectorPage("الخصائص");
             var layersTab = InspectorPage("الطبقات");
             var pageTab = InspectorPage("الصفحة");
             var toolboxPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
             toolboxPanel.Controls.Add(toolbox);
             toolboxPanel.Controls.Add(toolboxLabel);
-            propsTab.Controls.Add(toolboxPanel);
+            toolboxTab.Controls.Add(toolboxPanel);
             inspectTab.Controls.Add(_properties);
             _layers.Dock = DockStyle.Fill;
             _layers.ItemHeight = Math.Max(28, Theme.FontBase.Height + 10);
@@ -204,10 +204,10 @@ namespace OMR.App.Forms
                 SyncAndRepaint();
             };
             pageTab.Controls.Add(_pageProperties);
-            _inspector.TabPages.AddRange(new[] { propsTab, inspectTab, layersTab, pageTab });
+            _inspector.TabPages.AddRange(new[] { toolboxTab, inspectTab, layersTab, pageTab });
             sidebar.Controls.Add(_inspector);
 
-            var bottomBar = new Panel { Dock = DockStyle.Top, Height = 116, BackColor = Theme.Surface };
+            var topBar = new Panel { Dock = DockStyle.Top, Height = 116, BackColor = Theme.Surface };
             var commands = CommandBar();
             commands.Items.Add(Command("حفظ", (sender, args) => Save(false), Theme.Primary));
             commands.Items.Add(Command("توليد / تجهيز", (sender, args) => Generate(), Theme.Success));
@@ -258,9 +258,9 @@ namespace OMR.App.Forms
                     ? "١ الصفحة   ←   ٢ ارسم مناطق القراءة   ←   ٣ اضبط الخصائص   ←   ٤ تحقق واحفظ"
                     : "أضف العناصر من اللوحة اليمنى • اسحب لتحريكها • Ctrl+S للحفظ • إعداد الورق في تبويب الصفحة"
             };
-            bottomBar.Controls.Add(_workflowHint);
-            bottomBar.Controls.Add(designCommands);
-            bottomBar.Controls.Add(commands);
+            topBar.Controls.Add(_workflowHint);
+            topBar.Controls.Add(designCommands);
+            topBar.Controls.Add(commands);
 
             _canvasHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true, RightToLeft = RightToLeft.No, BackColor = Theme.Background };
             _canvas = new DoubleBufferedPanel { BackColor = Theme.Background };
@@ -285,7 +285,7 @@ namespace OMR.App.Forms
 
             Controls.Add(_canvasHost);
             Controls.Add(_statusLabel);
-            Controls.Add(bottomBar);
+            Controls.Add(topBar);
             Controls.Add(sidebar);
             KeyDown += OnKey;
             FormClosing += (s, e) =>
@@ -502,7 +502,7 @@ namespace OMR.App.Forms
 
         private PointF ToMm(Point screen)
         {
-            return new PointF((float)((screen.X - PageRect.X) / _zoom), (float)((screen.Y - PageRect.Y) / _zoom));
+            return new PointF((screen.X - PageRect.X) / _zoom, (screen.Y - PageRect.Y) / _zoom);
         }
 
         private void CanvasPaint(object sender, PaintEventArgs e)
@@ -525,8 +525,8 @@ namespace OMR.App.Forms
             {
                 using (var pen = new Pen(Color.FromArgb(28, 0, 0, 160)))
                 {
-                    for (double x = 5; x < _project.PageWidthMm; x += 5) g.DrawLine(pen, page.X + (float)(x * _zoom), page.Y, page.X + (float)(x * _zoom), page.Bottom);
-                    for (double y = 5; y < _project.PageHeightMm; y += 5) g.DrawLine(pen, page.X, page.Y + (float)(y * _zoom), page.Right, page.Y + (float)(y * _zoom));
+                    for (double x = GridStepMm; x < _project.PageWidthMm; x += GridStepMm) g.DrawLine(pen, page.X + (float)(x * _zoom), page.Y, page.X + (float)(x * _zoom), page.Bottom);
+                    for (double y = GridStepMm; y < _project.PageHeightMm; y += GridStepMm) g.DrawLine(pen, page.X, page.Y + (float)(y * _zoom), page.Right, page.Y + (float)(y * _zoom));
                 }
             }
 
@@ -897,16 +897,16 @@ namespace OMR.App.Forms
         private void ApplyResize(TemplateElement el, RectangleF orig, double dx, double dy, int handle)
         {
             double x = orig.X, y = orig.Y, w = orig.Width, h = orig.Height;
-            bool grows = handle == 2 || handle == 3 || handle == 4;
-            bool moves = handle == 0 || handle == 1 || handle == 2;
+            bool growX = handle == 2 || handle == 3 || handle == 4;
+            bool moveY = handle == 0 || handle == 1 || handle == 2;
             bool growY = handle == 4 || handle == 5 || handle == 6;
             bool moveX = handle == 0 || handle == 6 || handle == 7;
-            if (grows) w = orig.Width + dx;
+            if (growX) w = orig.Width + dx;
             if (growY) h = orig.Height + dy;
             if (moveX) { x = orig.X + dx; w = orig.Width - dx; }
-            if (moves) { y = orig.Y + dy; h = orig.Height - dy; }
+            if (moveY) { y = orig.Y + dy; h = orig.Height - dy; }
             if (w < 3) { w = 3; if (moveX) x = orig.Right - 3; }
-            if (h < 2) { h = 2; if (moves) y = orig.Bottom - 2; }
+            if (h < 2) { h = 2; if (moveY) y = orig.Bottom - 2; }
             el.X = Snap(x).Clamp(0, _project.PageWidthMm - 3);
             el.Y = Snap(y).Clamp(0, _project.PageHeightMm - 2);
             el.Width = Snap(w).Clamp(3, _project.PageWidthMm - el.X);
