@@ -83,7 +83,7 @@ namespace OMR.Acquisition
                             values[c - 1] = row.Cell(c).GetString().Trim();
                             if (values[c - 1].Length > 0) any = true;
                         }
-                        if (any) data.Rows.Add(values);
+                        if (any) { data.Rows.Add(values); data.RowNumbers.Add(row.RowNumber()); }
                     }
                 }
                 return Result.Ok(data, $"قُرئ {data.Rows.Count} صفاً.");
@@ -108,13 +108,13 @@ namespace OMR.Acquisition
                 "section" => new[] { "القسم", "قسم", "المسار", "section", "track" },
                 _ => new[] { "الفصل", "فصل", "الشعبة", "شعبة", "class" }
             };
-            for (int i = 0; i < headers.Count; i++)
-            {
-                string h = (headers[i] ?? "").ToLowerInvariant();
-                if (h.Length == 0) continue;
-                foreach (var kw in keywords)
+            foreach (var kw in keywords)
+                for (int i = 0; i < headers.Count; i++)
+                {
+                    string h = (headers[i] ?? "").ToLowerInvariant();
+                    if (h.Length == 0) continue;
                     if (h.Contains(kw)) return i;
-            }
+                }
             return -1;
         }
 
@@ -135,12 +135,12 @@ namespace OMR.Acquisition
                 string name = At(nameCol).TrimToNull();
                 if (code == null || name == null)
                 {
-                    errors.Add($"الصف {r + 2}: كود أو اسم فارغ.");
+                    errors.Add($"الصف {data.RowNumbers[r]}: كود أو اسم فارغ.");
                     continue;
                 }
                 if (!seenCodes.Add(code))
                 {
-                    errors.Add($"الصف {r + 2}: الكود «{code}» مكرر داخل الملف.");
+                    errors.Add($"الصف {data.RowNumbers[r]}: الكود «{code}» مكرر داخل الملف.");
                     continue;
                 }
                 result.Add(new Student
@@ -160,6 +160,7 @@ namespace OMR.Acquisition
         {
             public List<string> Headers { get; } = new List<string>();
             public List<string[]> Rows { get; } = new List<string[]>();
+            public List<int> RowNumbers { get; } = new List<int>();
         }
     }
 }

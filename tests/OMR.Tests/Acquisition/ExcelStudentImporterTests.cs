@@ -58,12 +58,13 @@ namespace OMR.Tests.Acquisition
             Assert.Equal(3, errors.Count);
             Assert.StartsWith("الصف 3:", errors[0]);
             Assert.StartsWith("الصف 4:", errors[1]);
-            Assert.Contains("«123» مكرر", errors[2]);
+            Assert.StartsWith("الصف 6: الكود «123» مكرر", errors[2]);   // the sheet's own row, after the blank one
         }
 
         [Theory]
         [InlineData("Code,Full Name,Grade,Track,Class", "0,1,2,3,4")]
         [InlineData("رقم الهوية,اسم الطالب,الشعبة", "0,1,-1,-1,2")]
+        [InlineData("Student Code,Student Name", "0,1,-1,-1,-1")]
         public void DetectColumn_FindsArabicAndEnglishHeaders(string headers, string expected)
         {
             var h = headers.Split(',');
