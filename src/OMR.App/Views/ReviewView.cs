@@ -424,6 +424,10 @@ namespace OMR.App.Views
             if (_current == null) return;
             if (_current.StudentId == null
                 && !UiKit.Confirm("الورقة غير مربوطة بطالب. اعتمادها بلا طالب؟", "تأكيد")) return;
+            double essay = (double)_essayScore.Value;
+            if (_essayMax > 0 && essay > _essayMax
+                && !UiKit.Confirm($"درجة المقالي المدخلة ({essay:0.##}) تتجاوز الأقصى ({_essayMax:0.##}). متابعة؟", "تأكيد"))
+                return;
             _answers.EndEdit();
             var recognized = new List<RecognizedAnswer>();
             var editedAll = new List<SheetAnswer>();
@@ -454,10 +458,6 @@ namespace OMR.App.Views
                 AppServices.Sheets.UpdateAnswer(a);
             }
 
-            double essay = (double)_essayScore.Value;
-            if (_essayMax > 0 && essay > _essayMax
-                && !UiKit.Confirm($"درجة المقالي المدخلة ({essay:0.##}) تتجاوز الأقصى ({_essayMax:0.##}). متابعة؟", "تأكيد"))
-                return;
             double total = result.RawScore + essay;
             double max = result.MaxScore + _essayMax;
             double pct = max > 0 ? Math.Round(total / max * 100, 2) : 0;

@@ -218,10 +218,12 @@ namespace OMR.Tests.App
             var view = Open<ReviewView>();
 
             Get<NumericUpDown>(view, "_essayScore").Value = essay;
+            Get<DataGridView>(view, "_answers").Rows[0].Cells[1].Value = "B";
             Call(view, "Approve");
 
             Assert.Contains(question, boxes.Texts.Single());
             Assert.Equal((SheetStatus.NeedsReview, null), (AppServices.Sheets.GetById(sheet.Id).Status, AppServices.Sheets.GetScore(sheet.Id)));
+            Assert.Equal("A,B,C,D", string.Join(",", AppServices.Sheets.GetAnswers(sheet.Id).Select(a => a.MarkedOptions)));   // the edit is not saved either
         }
 
         [Fact]
