@@ -143,11 +143,12 @@ namespace OMR.App.Forms
         private static void Refill(ModernComboBox combo, IEnumerable<string?> items)
         {
             var text = combo.Text;
+            var caret = combo.SelectionStart;
             combo.Items.Clear();
             foreach (var item in items.Where(x => !x.IsBlank()).Distinct().OrderBy(x => x))
                 combo.Items.Add(item);
             combo.Text = text;
-            combo.SelectionStart = text.Length;
+            combo.SelectionStart = caret;
         }
 
         private void Submit()

@@ -142,6 +142,13 @@ namespace OMR.Tests.App
             Assert.Equal(new[] { "1002|خالد سعد||||لا" }, Rows(view));
             Assert.Equal((0, 2), (modals.Left, boxes.Texts.Count(t => t.Contains("مستخدم لطالب آخر"))));
             Assert.Equal(new[] { "حذف طالب", "تعديل طالب", "إضافة طالب", "إضافة طالب" }, AppServices.AuditLog.GetRecent().Select(a => a.Action));
+
+            using var dialog = new StudentDialog(null);   // a letter typed inside the grade leaves the caret after it
+            var gradeBox = Get<ComboBox>(Get<ModernComboBox>(dialog, "_grade"), "comboList");
+            gradeBox.Text = "الول";
+            gradeBox.SelectionStart = 2;
+            gradeBox.SelectedText = "أ";
+            Assert.Equal(("الأول", 3), (gradeBox.Text, gradeBox.SelectionStart));
         }
 
         [Fact]
