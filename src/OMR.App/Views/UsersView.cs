@@ -68,8 +68,9 @@ public class UsersView : CrudViewBase<User>
         var newRole = (UserRole)(int)dlg.GetComboValue("role");
         var active = dlg.GetCheck("active");
         // لا يجوز تعطيل/تنزيل آخر مشرف نشِط
-        if (item.Role == UserRole.Admin && (newRole != UserRole.Admin || !active) && AppServices.Users.CountAdmins() <= 1)
+        if (item.Role == UserRole.Admin && item.IsActive && (newRole != UserRole.Admin || !active) && AppServices.Users.CountAdmins() <= 1)
         { UiKit.Warn("لا يمكن تعطيل آخر مشرف نشِط في النظام."); return; }
+        if (item.Id == UserSession.Current.Id && (newRole != item.Role || !active)) { UiKit.Warn("لا يمكنك تعطيل حسابك الحالي أو تغيير دوره."); return; }
         item.FullName = dlg.GetText("fullname"); item.Role = newRole; item.IsActive = active;
         AppServices.Users.Update(item);
         AppServices.Audit.Log("تعديل مستخدم", "User", item.Id, item.Username); Reload();
@@ -78,7 +79,7 @@ public class UsersView : CrudViewBase<User>
     protected override void OnDelete(User item)
     {
         if (item.Id == UserSession.Current.Id) { UiKit.Warn("لا يمكنك تعطيل حسابك الحالي."); return; }
-        if (item.Role == UserRole.Admin && AppServices.Users.CountAdmins() <= 1) { UiKit.Warn("لا يمكن تعطيل آخر مشرف نشِط."); return; }
+        if (item.Role == UserRole.Admin && item.IsActive && AppServices.Users.CountAdmins() <= 1) { UiKit.Warn("لا يمكن تعطيل آخر مشرف نشِط."); return; }
         if (!UiKit.Confirm($"تعطيل المستخدم «{item.Username}»؟")) return;
         AppServices.Users.SetActive(item.Id, false);
         AppServices.Audit.Log("تعطيل مستخدم", "User", item.Id, item.Username); Reload();

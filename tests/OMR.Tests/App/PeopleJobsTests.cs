@@ -291,10 +291,12 @@ namespace OMR.Tests.App
             var me = UserSession.Current!.Username;
             using var boxes = new MessageBoxes(DialogResult.Yes);
             On(view, me, "حذف");
-            using (new Modals().On<FieldDialog>(Fill(("active", false))).On<FieldDialog>(Fill(("role", (int)UserRole.Operator))).On<FieldDialog>(Fill(("role", (int)UserRole.Admin), ("active", false))))
-            { On(view, "b", "تعديل"); On(view, me, "تعديل"); On(view, me, "تعديل"); }
-            Assert.Equal(new[] { "لا يمكنك تعطيل حسابك الحالي.", "لا يمكن تعطيل آخر مشرف نشِط في النظام.", "لا يمكن تعطيل آخر مشرف نشِط في النظام." }, boxes.Texts);
-            Assert.Equal(new[] { "api:Admin|مستخدم Admin|مشرف|نعم", "b|ب|مشرف|لا" }, Rows(view));
+            using (new Modals().On<FieldDialog>(Fill(("active", false))).On<FieldDialog>(Fill(("role", (int)UserRole.Operator))).On<FieldDialog>(Fill(("role", (int)UserRole.Admin), ("active", false)))
+                .On<FieldDialog>(Fill(("fullname", "ب ب"))).On<FieldDialog>(Fill(("active", true))).On<FieldDialog>(Fill(("role", (int)UserRole.Operator))))
+            { On(view, "b", "تعديل"); On(view, me, "تعديل"); On(view, me, "تعديل"); On(view, "b", "تعديل"); On(view, "b", "تعديل"); On(view, me, "تعديل"); }
+            Assert.Equal(new[] { "لا يمكنك تعطيل حسابك الحالي.", "لا يمكن تعطيل آخر مشرف نشِط في النظام.", "لا يمكن تعطيل آخر مشرف نشِط في النظام.",
+                "لا يمكنك تعطيل حسابك الحالي أو تغيير دوره." }, boxes.Texts);   // an inactive admin is edited; with two admins, my own role still stays
+            Assert.Equal(new[] { "api:Admin|مستخدم Admin|مشرف|نعم", "b|ب ب|مشرف|نعم" }, Rows(view));
             AppServices.Users.SetActive(b, true);
             AppServices.Users.SetActive(UserSession.Current.Id, false);
             UserSession.Start(new User { Id = -1, Role = UserRole.Admin });   // signed in, but not an active admin of this school
