@@ -18,7 +18,7 @@ public class UsersView : CrudViewBase<User>
         Toolbar.Controls.Add(UiKit.GhostButton("إعادة تعيين كلمة المرور", (s, e) =>
         {
             var u = Selected; if (u == null) { UiKit.Warn("حدد مستخدماً أولاً."); return; }
-            var dlg = new FieldDialog("إعادة تعيين كلمة مرور: " + u.Username).AddText("pass", "كلمة المرور الجديدة", required: true);
+            using var dlg = new FieldDialog("إعادة تعيين كلمة مرور: " + u.Username).AddText("pass", "كلمة المرور الجديدة", required: true);
             if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
             var r = AppServices.Auth.ResetPassword(u.Id, dlg.GetText("pass"));
             if (r.Success) UiKit.Info(r.Message); else UiKit.Error(r.Message);
@@ -43,7 +43,7 @@ public class UsersView : CrudViewBase<User>
 
     protected override void OnAdd()
     {
-        var dlg = new FieldDialog("إضافة مستخدم")
+        using var dlg = new FieldDialog("إضافة مستخدم")
             .AddText("username", "اسم المستخدم", required: true)
             .AddText("fullname", "الاسم الكامل", required: true)
             .AddText("pass", "كلمة المرور", required: true)
@@ -60,7 +60,7 @@ public class UsersView : CrudViewBase<User>
 
     protected override void OnEdit(User item)
     {
-        var dlg = new FieldDialog("تعديل مستخدم: " + item.Username)
+        using var dlg = new FieldDialog("تعديل مستخدم: " + item.Username)
             .AddText("fullname", "الاسم الكامل", item.FullName, required: true)
             .AddCombo("role", "الدور", Roles, (int)item.Role)
             .AddCheck("active", "نشِط", item.IsActive);

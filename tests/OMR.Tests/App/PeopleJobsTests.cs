@@ -275,9 +275,11 @@ namespace OMR.Tests.App
             Assert.Equal(UserRole.Reviewer, AppServices.Auth.Login("sara", "pass1").Value.Role);
             using (new Modals().On<FieldDialog>(Fill(("fullname", "سارة علي"), ("role", (int)UserRole.Operator)))) On(view, "sara", "تعديل");
             Assert.Equal("sara|سارة علي|مصحّح|نعم", Rows(view)[1]);
-            using (new Modals().On<FieldDialog>(Fill(("pass", "abc"))).On<FieldDialog>(Fill(("pass", "newpass"))))
+            Form reset = null;
+            using (new Modals().On<FieldDialog>(f => Fill(("pass", "abc"))(reset = f)).On<FieldDialog>(Fill(("pass", "newpass"))))
             { On(view, "sara", "إعادة تعيين كلمة المرور"); On(view, "sara", "إعادة تعيين كلمة المرور"); }
             Assert.True(AppServices.Auth.Login("sara", "newpass").Success);
+            Assert.True(reset.IsDisposed);   // the dialog is released once answered
             On(view, "sara", "حذف");
             Assert.Equal("sara|سارة علي|مصحّح|لا", Rows(view)[1]);
             Assert.Equal(new[] { "اسم المستخدم موجود مسبقاً.", "كلمة المرور يجب ألا تقل عن 4 أحرف.", "تمت إعادة تعيين كلمة المرور." }, boxes.Texts.Take(3));
