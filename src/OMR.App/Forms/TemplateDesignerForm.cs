@@ -37,6 +37,7 @@ namespace OMR.App.Forms
         private int _resizeHandle = -1;
         private Rectangle _rubberRect;
         private Dictionary<string, RectangleF> _dragOriginals;
+        private string _dragUndo; // the project before a move or resize, pushed to undo only once the drag changed it
         private bool _suppressLayerEvent;
 
         private enum DragMode { None, Move, Resize, Rubber, Create }
@@ -786,7 +787,7 @@ namespace OMR.App.Forms
                 for (int i = 0; i < handles.Length; i++)
                     if (handles[i].Contains(e.Location))
                     {
-                        _resizeHandle = i; _drag = DragMode.Resize; PushUndo(); _dragOriginals = SnapshotSelection();
+                        _resizeHandle = i; _drag = DragMode.Resize; _dragUndo = JsonHelper.Serialize(_project); _dragOriginals = SnapshotSelection();
                         return;
                     }
             }
@@ -803,7 +804,7 @@ namespace OMR.App.Forms
                 HighlightLayer(hit);
                 if (!_selection.All(x => x.Locked))
                 {
-                    _drag = DragMode.Move; PushUndo(); _dragOriginals = SnapshotSelection();
+                    _drag = DragMode.Move; _dragUndo = JsonHelper.Serialize(_project); _dragOriginals = SnapshotSelection();
                 }
             }
             else
@@ -876,6 +877,8 @@ namespace OMR.App.Forms
                 CancelDrawing();
                 return;
             }
+            if (_dragUndo != null && JsonHelper.Serialize(_project) != _dragUndo) PushUndo(_dragUndo);
+            _dragUndo = null;
             if (_drag == DragMode.Rubber)
             {
                 _selection.Clear();
@@ -1028,9 +1031,9 @@ namespace OMR.App.Forms
 
         // ------------------------------------------------------------------------------ Undo/redo and persistence
 
-        private void PushUndo()
+        private void PushUndo(string snapshot = null)
         {
-            _undo.Push(JsonHelper.Serialize(_project));
+            _undo.Push(snapshot ?? JsonHelper.Serialize(_project));
             if (_undo.Count > 100)
             {
                 // Keep only the most recent 80 snapshots once we exceed the cap.

@@ -143,6 +143,9 @@ namespace OMR.Tests.App
             Key(f, Keys.Control | Keys.Y);
             Assert.Equal((100.0, 215.0), (Block("مجموعة1").X, Block("مجموعة1").Height));
 
+            Drag(f, 140, 100, 140, 100);      // a plain click on it keeps the resize to redo
+            Key(f, Keys.Control | Keys.Y);
+            Assert.Equal(185.0, Block("مجموعة1").Height);
             Drag(f, 140, 100, 140, 100);      // select it, copy, paste: a copy 5 mm off, on top, with the same numbers
             Key(f, Keys.Control | Keys.C);
             Key(f, Keys.Control | Keys.V);
