@@ -260,7 +260,7 @@ namespace OMR.App.Forms
             foreach (DataGridViewRow row in _grid.Rows)
             {
                 if ((int)row.Cells[0].Value != questionNo) continue;
-                if (answer.Length == 1 && _optionLabels.Contains(answer))
+                if (answer.Length == 1 && ((DataGridViewComboBoxCell)row.Cells[1]).Items.Contains(answer))
                 {
                     row.Cells[1].Value = answer;
                     row.Cells[2].Value = "";

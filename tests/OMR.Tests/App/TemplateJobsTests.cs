@@ -346,6 +346,22 @@ namespace OMR.Tests.App
             Assert.Equal(grid, Answers(form));
         }
 
+        [Fact]
+        public void Quick_entry_gives_each_question_only_its_own_block_s_options_to_pick()
+        {
+            AppWorkspace.Open();
+            var project = new TemplateProject { IsExternal = true };
+            project.Elements.Add(new BubbleBlockElement { StartNumber = 1, QuestionCount = 2, OptionsCount = 4 });
+            project.Elements.Add(new BubbleBlockElement { StartNumber = 3, QuestionCount = 2, OptionsCount = 2 });
+            using var form = new AnswerKeyForm(ExamOn(project));
+
+            Quick(form, "ABCB");
+
+            Assert.Equal("A B C B", Answers(form));
+            Assert.All(Field<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>(),
+                r => Assert.Contains(r.Cells[1].Value, ((DataGridViewComboBoxCell)r.Cells[1]).Items.Cast<object>()));
+        }
+
         [Theory]
         [InlineData(DialogResult.Yes, 8.5)]
         [InlineData(DialogResult.No, 100)]
