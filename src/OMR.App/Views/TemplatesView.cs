@@ -98,6 +98,8 @@ public class TemplatesView : CrudViewBase<Template>
             var entity = new Template
             {
                 Name = project.Name,
+                PaperSize = project.PaperSize,
+                Orientation = project.Orientation,
                 ProjectJson = JsonHelper.Serialize(project),
                 IsGenerated = true,
             };

@@ -265,6 +265,22 @@ namespace OMR.Tests.App
             Assert.Contains(boxes.Texts, x => x.StartsWith("تم الكشف عن 1 مجموعة أسئلة (إجمالي 10 سؤالاً)"));
         }
 
+        [Fact]
+        public void External_template_keeps_the_paper_size_and_orientation_chosen_for_it_when_left_unchanged()
+        {
+            AppWorkspace.Open();
+            using var boxes = new MessageBoxes(DialogResult.No);   // the designer's changes, if any, are not saved
+            var view = new TemplatesView();
+            using var pick = PickFile(SyntheticScan.Save(g => { }));
+            using var info = Submit(("name", "ورقة"), ("paper", (int)PaperSize.A5), ("orient", (int)PageOrientation.Landscape));
+            using var design = When<TemplateDesignerForm>(f => f.Close());
+
+            Click(view, "قالب من ورقة ممسوحة...");
+
+            var t = AppServices.Templates.GetAll(null).Single();
+            Assert.Equal((PaperSize.A5, PageOrientation.Landscape), (t.PaperSize, t.Orientation));
+        }
+
         /// <summary>An element's place and size in mm, within a millimetre (a pixel of the fitted page, the detector's edges).</summary>
         private static void Near(double[] expected, TemplateElement e) =>
             Assert.All(expected.Zip(new[] { e.X, e.Y, e.Width, e.Height }, (x, a) => a - x), d => Assert.InRange(d, -1, 1));
