@@ -220,7 +220,7 @@ public class TemplatesView : CrudViewBase<Template>
             .Concat(values.Where(v => !string.IsNullOrWhiteSpace(v))
                 .Distinct().OrderBy(v => v).Select(v => ((object?)v, v))).ToList();
 
-        var pick = new FieldDialog("طباعة نماذج الطلاب PDF", 520)
+        using var pick = new FieldDialog("طباعة نماذج الطلاب PDF", 520)
             .AddCombo("grade", "الصف", Options(all.Select(s => s.Grade)))
             .AddCombo("section", "القسم", Options(all.Select(s => s.Section)))
             .AddCombo("class", "الفصل", Options(all.Select(s => s.ClassName)));
@@ -239,7 +239,7 @@ public class TemplatesView : CrudViewBase<Template>
         var pdfPath = Path.Combine(AppPaths.Exports,
             $"نماذج-الطلاب-{Safe(t.Name)}-{DateTime.Now:yyyyMMdd-HHmm}.pdf");
 
-        var wait = new ProgressDialog("توليد نماذج الطلاب وتجميعها في PDF...", students.Count + 1);
+        using var wait = new ProgressDialog("توليد نماذج الطلاب وتجميعها في PDF...", students.Count + 1);
         var task = Task.Run(() =>
         {
             var progress = new Progress<int>(wait.Report);
