@@ -163,7 +163,7 @@ namespace OMR.App.Views
             var devices = AppServices.Scanner.GetDevices();
             if (devices.Count == 0) { UiKit.Warn("لم يُعثر على ماسح ضوئي متصل (WIA).\nتأكد من توصيل الجهاز وتثبيت تعريفه."); return; }
 
-            var d = new FieldDialog("المسح الضوئي", 460)
+            using var d = new FieldDialog("المسح الضوئي", 460)
                 .AddCombo("device", "الماسح", devices.Select(x => ((object)x.Id, x.Name)))
                 .AddCombo("color", "الألوان", new[] { ((object)(int)ScanColorMode.Grayscale, "تدرج رمادي (موصى به)"), ((object)(int)ScanColorMode.BlackWhite, "أسود وأبيض"), ((object)(int)ScanColorMode.Color, "ألوان") }, (int)ScanColorMode.Grayscale)
                 .AddCombo("dpi", "الدقة", new[] { ((object)300, "300 DPI (موصى به)"), ((object)600, "600 DPI") }, AppServices.GetInt("ScanDpi", 300) >= 600 ? 600 : 300)
@@ -178,7 +178,7 @@ namespace OMR.App.Views
                 UseAdf = d.GetCheck("adf"),
                 ScanAllPages = d.GetCheck("adf")
             };
-            var wait = new ProgressDialog("جارٍ المسح الضوئي...", 500);
+            using var wait = new ProgressDialog("جارٍ المسح الضوئي...", 500);
             var task = Task.Run(() => AppServices.Scanner.Scan((string)d.GetComboValue("device")!, options, batch.SourceFolder, new Progress<int>(wait.Report), CancellationToken.None));
             wait.RunWith(task, FindForm());
             var result = task.Result;
