@@ -46,7 +46,8 @@ public static class TemplatePackageService
     {
         try
         {
-            using var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read);
+            using var stream = File.OpenRead(path);
+            using var zip = new ZipArchive(stream, ZipArchiveMode.Read);
             var manifest = zip.GetEntry(ManifestEntry) ?? throw new InvalidDataException();
             Template template;
             using (var reader = new StreamReader(manifest.Open()))

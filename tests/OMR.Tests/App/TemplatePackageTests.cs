@@ -44,6 +44,7 @@ namespace OMR.Tests.App
             var refused = TemplatePackageService.Import(notPackage);
             Assert.False(refused.Success);
             Assert.Contains("ليس حزمة قالب", refused.Message);
+            File.Open(notPackage, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();   // not left open
             Assert.Equal(2, AppServices.Templates.GetAll().Count);
         }
     }
