@@ -1,6 +1,7 @@
 using OMR.Common;
 using OMR.Common.Logging;
 using OMR.Common.Security;
+using OMR.Core;
 using OMR.Core.Entities;
 using OMR.Core.Interfaces;
 
@@ -78,11 +79,12 @@ namespace OMR.Data.Services
             _users.Update(user);
             _audit.Add(new AuditEntry
             {
-                UserId = userId,
-                Username = user.Username,
+                UserId = UserSession.Current?.Id,
+                Username = UserSession.Username,
                 Action = "إعادة تعيين كلمة المرور (بواسطة المشرف)",
                 EntityType = "User",
-                EntityId = userId
+                EntityId = userId,
+                Details = user.Username
             });
             return Result.Ok("تمت إعادة تعيين كلمة المرور.");
         }

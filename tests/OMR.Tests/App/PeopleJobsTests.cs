@@ -280,6 +280,7 @@ namespace OMR.Tests.App
             { On(view, "sara", "إعادة تعيين كلمة المرور"); On(view, "sara", "إعادة تعيين كلمة المرور"); }
             Assert.True(AppServices.Auth.Login("sara", "newpass").Success);
             Assert.True(reset.IsDisposed);   // the dialog is released once answered
+            Assert.Equal("api:Admin|sara", AppServices.AuditLog.GetRecent().Where(a => a.Action.StartsWith("إعادة تعيين")).Select(a => a.Username + "|" + a.Details).Single());
             On(view, "sara", "حذف");
             Assert.Equal("sara|سارة علي|مصحّح|لا", Rows(view)[1]);
             Assert.Equal(new[] { "اسم المستخدم موجود مسبقاً.", "كلمة المرور يجب ألا تقل عن 4 أحرف.", "تمت إعادة تعيين كلمة المرور." }, boxes.Texts.Take(3));
