@@ -37,7 +37,7 @@ namespace OMR.App.Forms
         private int _resizeHandle = -1;
         private Rectangle _rubberRect;
         private Dictionary<string, RectangleF> _dragOriginals;
-        private string _dragUndo; // the project before a move or resize, pushed to undo only once the drag changed it
+        private string _dragUndo; // the project before a move or resize, pushed to undo on release only if the drag changed it
         private bool _suppressLayerEvent;
 
         private enum DragMode { None, Move, Resize, Rubber, Create }
