@@ -298,7 +298,7 @@ namespace OMR.Tests.App
                 .On<FieldDialog>(Fill(("fullname", "ب ب"))).On<FieldDialog>(Fill(("active", true))).On<FieldDialog>(Fill(("role", (int)UserRole.Operator))))
             { On(view, "b", "تعديل"); On(view, me, "تعديل"); On(view, me, "تعديل"); On(view, "b", "تعديل"); On(view, "b", "تعديل"); On(view, me, "تعديل"); }
             Assert.Equal(new[] { "لا يمكنك تعطيل حسابك الحالي.", "لا يمكن تعطيل آخر مشرف نشِط في النظام.", "لا يمكن تعطيل آخر مشرف نشِط في النظام.",
-                "لا يمكنك تعطيل حسابك الحالي أو تغيير دوره." }, boxes.Texts);   // an inactive admin is edited; with two admins, my own role still stays
+                "لا يمكنك تعطيل حسابك الحالي أو تغيير دوره." }, boxes.Texts);   // an inactive admin is edited; with two active admins, my own role still may not change
             Assert.Equal(new[] { "api:Admin|مستخدم Admin|مشرف|نعم", "b|ب ب|مشرف|نعم" }, Rows(view));
             AppServices.Users.SetActive(b, true);
             AppServices.Users.SetActive(UserSession.Current.Id, false);
